@@ -1,0 +1,74 @@
+/*
+ * Declares the shared vocabulary of the MMO namespace: item, stat, skill, slot and world-event
+ * enums, a delegate for placing world positions on a UI canvas, and two serializable structs of
+ * Inspector-edited data. None of it holds state or runs logic. Unity saves enum fields as their
+ * integer value, so inserting or reordering members changes what already-saved scenes and assets
+ * refer to.
+ */
+using System;
+using UnityEngine;
+
+namespace MMO
+{
+    public enum ItemType { Weapon, Shield, Armor, Consumable, Material }
+    public enum WeaponClass { OneHanded, TwoHanded, Dagger, Staff, Bow, Spear }
+    public enum Rarity { Common, Magic, Rare, Epic, Legendary }
+    public enum StatType
+    {
+        Strength, Dexterity, Intelligence, Vitality,
+        MaxHealth, MaxMana, Armor, MinDamage, MaxDamage,
+        AttackSpeed, CritChance, CritDamage, MoveSpeed, HealthRegen, ManaRegen,
+        DamagePercent, LifeOnHit, SpellPower, CooldownReduction, MagicFind, GoldFind
+    }
+    public enum ModifierType { Flat, Percent }
+    public enum SkillKind { MeleeCone, AreaSelf, Projectile, Dash, AreaTarget, Buff, Channel, Leap, Chain }
+    /// <summary>
+    /// None comes first, so an unset or newly created field reads as None rather than as a real
+    /// slot.
+    /// </summary>
+    public enum EquipSlot { None, MainHand, OffHand, Head, Shoulders, Chest, Hands, Legs, Feet }
+    public enum GemKind { Ruby, Sapphire, Topaz, Emerald, Diamond }
+    public enum GemTier { Flawed, Regular, Flawless }
+    public enum Language { Turkish, English }
+    public enum HazardKind { None, Fire, Poison, Web, Frost, Lava, Sand }
+    public enum PetKind { None, Wolf, Fox, Drake }
+    public enum QuestObjective { Kill, KillBoss, KillAny, Collect, Travel, ReachCamp, Talk, ClearCamp }
+    public enum ZonePoiKind { Landmark, Camp, Shrine, Chest, BossArena, Gate, Safe, Dungeon }
+    public enum VendorRole { General, Weapons, Armor, Jeweler }
+    public enum VisualKind { None, Attachment, ArmorPart }
+    /// <summary>
+    /// Returns whether the conversion succeeded and writes the point in canvasRect's local space to
+    /// local, which must be assigned even when it returns false.
+    /// </summary>
+    public delegate bool WorldToCanvasFn(RectTransform canvasRect, Vector3 world, out Vector2 local);
+
+    public enum WorldEventState { Idle, IncursionWave1, IncursionWave2, GoblinHorde, DragonIncursion, DragonIncursionBoss, BloodMoon, Completed }
+    public enum ShrineType { Frenzy, Protection, Wisdom, Restoration }
+
+    [Serializable]
+    public struct ZonePoiInfo
+    {
+        public string name;
+        public Vector3 position;
+        public float radius;
+        public ZonePoiKind kind;
+    }
+
+    [Serializable] public struct EvadeVariant
+    {
+        public string classId;
+        public string displayName;
+        /// <summary>
+        /// TextArea gives description a multi-line box in the Inspector.
+        /// </summary>
+        [TextArea] public string description;
+        public DashStyle style;
+        public string animTrigger;
+        public float distance;
+        public float duration;
+        public bool backwardWhenIdle;
+        public string iconKey;
+        public string sound;
+        public Color vfxColor;
+    }
+}
