@@ -423,7 +423,7 @@ namespace MMO
                 genderButtons[g] = UIFactory.StyledButton(
                     panel.transform, "Gender" + g, g == 0 ? Localization.Tr("Erkek", "Male") : Localization.Tr("Kadın", "Female"),
                     new Vector2(1, 1), new Vector2(1, 1), new Vector2(-28f - (1 - g) * 154f, y + 6f), new Vector2(146, 44),
-                    () => { profile.SetGender(gi); Changed(); }, size: 18f);
+                    () => { profile.SetGender(gi); Changed(); }, UIFactory.ButtonStyle.Normal, 18f);
                 // The frame is optional; when the styled button has no "Frame" child the slot
                 // stays null and Refresh skips it.
                 genderFrames[g] = genderButtons[g].transform.Find("Frame") != null ? genderButtons[g].transform.Find("Frame").GetComponent<Image>() : null;

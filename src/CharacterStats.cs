@@ -189,6 +189,7 @@ namespace MMO
             foreach (var m in list) if (m != null) mods.Add(m);
             Changed();
         }
+        public void AddModifiers(params StatModifier[] list) => AddModifiers((IEnumerable<StatModifier>)list);
 
         /// <summary>
         /// Builds a new modifier and hands it to SetTimedModifier, so repeat calls with the same

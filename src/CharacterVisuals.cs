@@ -2751,7 +2751,7 @@ namespace MMO
             if (armMounted) uprights.Add(new Upright { t = inst.transform, socket = socket, localRot = inst.transform.localRotation, attachPos = inst.transform.localPosition, kind = PropKind.Shield });
             // One-handed swords and daggers in the right hand take the showcase rest pose.
             if (slot == EquipSlot.MainHand && socket == rightSocket &&
-                (def.weaponClass == WeaponClass.Sword || def.weaponClass == WeaponClass.Dagger))
+                (def.weaponClass == WeaponClass.OneHanded || def.weaponClass == WeaponClass.Dagger))
                 uprights.Add(new Upright { t = inst.transform, socket = socket, localRot = inst.transform.localRotation, attachPos = inst.transform.localPosition, kind = PropKind.Blade });
             // The tip glow is created only in play mode.
             if (def.tipGlow && Application.isPlaying)

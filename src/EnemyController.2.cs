@@ -1142,7 +1142,7 @@ public partial class EnemyController : MonoBehaviour
     }
 
     // ===================================================================== ACTION HELPERS
-    public void StartAction(IEnumerator routine, bool interruptible)
+    public void StartAction(IEnumerator routine, bool interruptible = false)
     {
         if (state == State.Dead || routine == null) return;
         // Any running action is cleaned up first, so its telegraph, token and visual state don't

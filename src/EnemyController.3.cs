@@ -37,7 +37,7 @@ namespace MMO
             // The state changes only if it is still Action, so a state set elsewhere during the
             // routine is kept. With AttackReach 2 the enemy goes back to attacking up to 2.3 m
             // from the player and chases beyond that.
-            if (state == State.Action) SetState(distToPlayer <= AttackReach + 0.3f ? State.Attack : State.Chase);
+            if (state == State.Action) SetState(distToPlayer <= AttackReach + 0.3f ? State.Engage : State.Chase);
         }
         /// <summary>Cancel the in-flight Action and its strike ordnance (stun, root, death). The TELL channel is swept
         /// deliberately — a cancelled action must never fire its strike.</summary>

@@ -432,9 +432,9 @@ namespace MMO
         void EndCC()
         {
             staggerTotal = 0f;
-            // Goes back to Aggro only while the player is alive and within 60 units; otherwise
+            // Goes back to Chase only while the player is alive and within 60 units; otherwise
             // returns home.
-            SetState(distToPlayer < 60f && PlayerController.Instance != null && !PlayerController.Instance.IsDead ? State.Aggro : State.Return);
+            SetState(distToPlayer < 60f && PlayerController.Instance != null && !PlayerController.Instance.IsDead ? State.Chase : State.Return);
         }
 
         /// <summary>Yavaşlatma. Elit/boss'ta yarıya iner, bütün kalabalığı tek darbeyle donduran olmasın.</summary>

@@ -712,7 +712,7 @@ namespace MMO
         }
 
         /// <summary>Hits the player and returns the health actually lost.</summary>
-        public float DamagePlayer(float mult, Element el, float knockback, bool heavy, float stagger, float stun = 0f)
+        public float DamagePlayer(float mult, Element el, float knockback, bool heavy = false, float stagger = 0.5f, float stun = 0f)
         {
             PlayerController p = PlayerController.Instance;
             if (p == null || p.IsDead || def == null) return 0f;
@@ -764,7 +764,7 @@ namespace MMO
 
         /// <summary>Fires a straight projectile, or lobs one onto a telegraphed circle.</summary>
         public void FireProjectile(Vector3 from, Vector3 target, float speed, float dmgMult, Element el, Color color,
-                                   bool lob, float aoe, HazardKind hazard, float size, float homing)
+                                   bool lob, float aoe, HazardKind hazard, float size = 1f, float homing = 0f)
         {
             float dmg = RollDamage(dmgMult);
             if (lob)

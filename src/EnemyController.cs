@@ -42,7 +42,6 @@ namespace MMO
         private Vector3 home;
 
         // ---------- Identity ----------
-        public enum EliteKind { None, Swift, Armored, Burning, Vampiric, Freezing, Electrified, Toxic, Champion, Treasure, Pack, Commander }
         /// <summary>
         /// Set by Init. A definition with id "treasure_goblin" that arrives as None becomes
         /// Treasure. This field drives EliteRank, the name and bar colours, rewards, luck and the
@@ -56,7 +55,6 @@ namespace MMO
         private string championName;
 
         // ---------- State machine ----------
-        public enum State { Idle, Wander, Alert, Chase, Engage, Action, Stagger, Stunned, Knockdown, Return, Dead }
         /// <summary>
         /// Read by Engaged, Busy, IsStaggered, IsStunned, CastProgress, PoiseFraction and
         /// HeadPosition. Init always resets it to Idle through SetState.
@@ -550,7 +548,7 @@ namespace MMO
         /// method can run again on the same instance; initialized and materialsApplied keep the
         /// one-time steps from repeating.
         /// </summary>
-        public void Init(EnemyDefinition d, EnemySpawner sp, EliteKind eliteKind, System.Collections.Generic.IList<EnemyAffix> packAffixes, int levelOverride)
+        public void Init(EnemyDefinition d, EnemySpawner sp, EliteKind eliteKind, System.Collections.Generic.IList<EnemyAffix> packAffixes, int levelOverride = 0)
         {
             EnsureAwake();
             if (d == null) return;

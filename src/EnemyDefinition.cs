@@ -49,8 +49,8 @@ namespace MMO
         [Range(0f, 1f)]
         public float knockbackResist; // 0 — staggers and is flung fully; 1 — rock-solid
         public bool heavyAttacks; // swings with the heavy wind-up (burly melee)
-        public float onHitSlow; // a brute's strikes leave a slow (seconds, 0 = never)
-        public float onHitPoison; // …or a poison (same seconds)
+        public float onHitSlow; // a brute's strikes leave a slow (percent, 0 = never)
+        public float onHitPoison; // …or a poison (share of the damage dealt)
         // The final rite (EnemyDeathFx.Blow/Land/Dissolve): what the body is made of decides what it
         // does when it dies — bones instead of blood, goo for slimes, embers for the burning.
         [Header("Death")]

@@ -246,7 +246,7 @@ namespace MMO
         private static float slowUntil;
         private const string SlowSource = "enemy_slow";
 
-        public static void SlowPlayer(float percent, float duration, string label)
+        public static void SlowPlayer(float percent, float duration = 1.5f, string label = null)
         {
             var pc = PlayerController.Instance;
             if (pc == null || pc.IsDead || pc.Stats == null || percent <= 0f) return;

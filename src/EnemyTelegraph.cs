@@ -345,8 +345,8 @@ namespace MMO
                 case Shape.Cone:
                     // u sweeps from -halfAngle to +halfAngle, and v*f scales the distance from the
                     // apex.
-                    float ang = (u * 2f - 1f) * halfAngle, d = v * radius * f;
-                    p = new Vector3(Mathf.Sin(ang) * d, 0f, Mathf.Cos(ang) * d);
+                    float a = (u * 2f - 1f) * halfAngle, d = v * radius * f;
+                    p = new Vector3(Mathf.Sin(a) * d, 0f, Mathf.Cos(a) * d);
                     break;
                 case Shape.Lane:
                     p = new Vector3((u - 0.5f) * width, 0f, v * length * f);

@@ -44,6 +44,39 @@ namespace MMO
 
     public enum WorldEventState { Idle, IncursionWave1, IncursionWave2, GoblinHorde, DragonIncursion, DragonIncursionBoss, BloodMoon, Completed }
     public enum ShrineType { Frenzy, Protection, Wisdom, Restoration }
+    /// <summary>
+    /// None is 0, so a skill that sets no element and a Bleed tick (default(Element)) read as None.
+    /// </summary>
+    public enum Element { None, Physical, Fire, Ice, Lightning, Poison, Holy }
+    /// <summary>
+    /// StatusEffects keeps one slot per value in a four-slot array indexed by the value, and never
+    /// ticks slot 0 (None).
+    /// </summary>
+    public enum DotType { None, Burn, Poison, Bleed }
+    public enum DashStyle { PlayerDash, Evade, Blink, Roll, ShadowStep }
+    /// <summary>
+    /// Goblin is the default: EnemyDirector gives it the goblin sounds and EnemyDeathFx plain flesh.
+    /// </summary>
+    public enum EnemyFamily { Goblin, Skeleton, Ghost, Golem, Slime, Dragon, Insect, Beast, Human }
+    /// <summary>
+    /// Flesh comes first and doubles as Auto: EnemyDeathFx.KindFor then picks the kind from the family.
+    /// </summary>
+    public enum DeathFxKind { Flesh, Beast, Bones, Spectral, Rubble, Goo, Embers, Ichor }
+    public enum BossKind { Generic, GoblinWarchief, ShadowKing, CaveHorror, SandKing, IceQueen, LavaLord, MarshWitch, ReaperLord }
+    /// <summary>
+    /// Declared here so that EnemyDefinition.behaviour binds to this enum and not to UnityEngine.Behaviour.
+    /// </summary>
+    public enum Behaviour
+    {
+        Normal, Charger, Lunger, Flyer, Exploder, Summoner, Healer, Blinker, Wailer, PackHunter,
+        Shielder, Skirmisher, Brute, Caster, Thrower, Swarm, Splitter, Spitter, Breather
+    }
+    public enum EnemyAffix { Vampiric, Frozen, Molten, Arcane, Shielding, Teleporter, Fast, Juggernaut, Electrified, Toxic }
+    /// <summary>
+    /// Ordered by worth, because WorldChest compares tiers: from Gold up a chest drops dust instead
+    /// of iron and looks bigger, and Cursed is the top.
+    /// </summary>
+    public enum ChestTier { Wood, Iron, Silver, Gold, Rare, Epic, Cursed }
 
     [Serializable]
     public struct ZonePoiInfo

@@ -175,7 +175,7 @@ namespace MMO
                 // for a two-handed item, the off hand. Equipping a two-hander while a main hand
                 // and a shield are worn needs 2.
                 int needed = (currentInSlot != null ? 1 : 0) + (currentOffHand != null ? 1 : 0);
-                int freeAfter = inventory.FreeSlots - (inventory.items.Contains(it) ? 1 : 0);
+                int freeAfter = inventory.FreeSlots + (inventory.items.Contains(it) ? 1 : 0);
                 if (needed > freeAfter)
                 {
                     error = "Çanta dolu! Önce yer aç.";

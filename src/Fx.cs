@@ -140,14 +140,14 @@ namespace MMO
         /// destroyed texture is rebuilt.
         /// </summary>
         public static Texture2D Make(string key, int w, int h, System.Func<float, float, Color> f,
-            bool clamp = true)
+            bool clamp = true, bool tileable = false)
         {
             if (texCache.TryGetValue(key, out var ex) && ex != null) return ex;
             // RGBA32 with mipmaps and sRGB sampling; Apply(true, false) builds the mip chain and
             // keeps the pixels readable.
             var t = new Texture2D(w, h, TextureFormat.RGBA32, true, false);
             t.name = key;
-            t.wrapMode = clamp ? TextureWrapMode.Clamp : TextureWrapMode.Repeat;
+            t.wrapMode = clamp && !tileable ? TextureWrapMode.Clamp : TextureWrapMode.Repeat;
             t.filterMode = FilterMode.Bilinear;
             var px = new Color[w * h];
             for (int y = 0; y < h; y++)

@@ -523,11 +523,11 @@ namespace MMO
             var direct = EnemyController.All;
             for (int i = 0; i < direct.Count; i++)
                 if (direct[i] != null && direct[i].def != null && direct[i].def.id == enemyId) return true;
-            // Any target of the Direct kind in the current scene's quest targets also counts,
+            // Any target of the QuestCamp kind in the current scene's quest targets also counts,
             // whatever enemyId is.
             var targets = QuestTargets.Current();
             for (int i = 0; i < targets.Count; i++)
-                if (targets[i].kind == QuestTargets.Kind.Direct) return true;
+                if (targets[i].kind == QuestTargets.Kind.QuestCamp) return true;
             return false;
         }
 

@@ -25,7 +25,8 @@ namespace MMO
     public class OnlineService : MonoBehaviour
     {
         /// <summary>
-        /// Send prefixes every request path with this root.
+        /// Send prefixes every request path with this root, or with the ROS_SERVER_URL environment variable when
+        /// it is set (e.g. http://127.0.0.1:5080 for the stand-in server in stubs/GameServer).
         /// </summary>
         public const string BaseUrl = "https://game-server.example";
 
@@ -1086,7 +1087,7 @@ namespace MMO
             string text;
             // Each request has a 10-second timeout; a JSON body is sent as UTF-8 with its content
             // type set.
-            using (var req = new UnityWebRequest(BaseUrl + path, method))
+            using (var req = new UnityWebRequest((Environment.GetEnvironmentVariable("ROS_SERVER_URL") ?? BaseUrl) + path, method))
             {
                 req.downloadHandler = new DownloadHandlerBuffer();
                 if (body != null)

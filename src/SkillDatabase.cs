@@ -9,20 +9,6 @@ using UnityEngine;
 
 namespace MMO
 {
-    /// <summary>How a skill is delivered.</summary>
-    public enum SkillKind
-    {
-        Melee,
-        Projectile,
-        Dash,
-        Chain,
-        Channel,
-        Area,
-        Lingering,
-        Totem,
-        Rain
-    }
-
     /// <summary>
     /// A skill definition. Each skill is its own asset, filled in per skill in the inspector.
     /// </summary>
@@ -51,7 +37,7 @@ namespace MMO
         public WeaponClass[] requiredWeapons = new WeaponClass[0];
 
         [Header("Cast")]
-        public SkillKind kind = SkillKind.Melee;
+        public SkillKind kind = SkillKind.MeleeCone;
         public bool isBasicAttack;                 // the bar's Attack button casts this skill
         public bool requiresShield;
 

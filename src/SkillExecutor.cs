@@ -2900,7 +2900,7 @@ namespace MMO
                 }
             }
 
-            if (!r.killed && s.dot != StatusKind.None && s.dotPercent > 0f && s.dotDuration > 0f && !isTick)
+            if (!r.killed && s.dot != DotType.None && s.dotPercent > 0f && s.dotDuration > 0f && !isTick)
                 StatusEffects.Apply(target, s.dot, raw * s.dotPercent / 100f, s.dotDuration, s.dotMaxStacks, gameObject, stats.level);
             // Life-on-hit applies per target, so area hits heal once for each victim.
             if (stats.LifeOnHit > 0f && health != null && !isTick) health.Heal(stats.LifeOnHit);

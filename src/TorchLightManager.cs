@@ -22,7 +22,7 @@ namespace MMO
         /// <summary>
         /// Parallel to lights by index; an entry is null when that light has no LightFlicker.
         /// </summary>
-        readonly List<Behaviour> flickers = new List<Behaviour>();
+        readonly List<UnityEngine.Behaviour> flickers = new List<UnityEngine.Behaviour>();
         /// <summary>
         /// Stops the same light from being added twice through Collect and Register.
         /// </summary>

@@ -429,7 +429,7 @@ namespace MMO
                     $"Meydan okuma sürüyor!\n\n<b>Dalga:</b> {currentWave} / {totalWaves}\n<b>Kalan Düşman:</b> {RemainingEnemies()}\n\nHayatta kal ve tüm düşmanları alt et!",
                     null,
                     null,
-                    "Savaşa Dön");
+                    "Savaşa Dön", () => { });
                 return;
             }
 

@@ -313,7 +313,7 @@ namespace MMO
             Place(go, anchor, pivot, pos, size);
             // Alpha 0.001 is practically invisible but nonzero, and the raycast target lets drags
             // that start in gaps between rows still move the list.
-            var bg = go.AddComponent<Image>();       // neredeyse seffaf; surukleme icin raycast yakalar
+            var bg = go.gameObject.AddComponent<Image>();       // neredeyse seffaf; surukleme icin raycast yakalar
             bg.sprite = ProceduralTextures.WhiteSprite();
             bg.color = new Color(0, 0, 0, 0.001f);
             bg.raycastTarget = true;
@@ -328,7 +328,7 @@ namespace MMO
             // from y = 0.
             content.anchorMin = new Vector2(0, 1); content.anchorMax = new Vector2(1, 1); content.pivot = new Vector2(0.5f, 1);
             content.anchoredPosition = Vector2.zero; content.sizeDelta = new Vector2(0, 0);
-            var sr = go.AddComponent<ScrollRect>();
+            var sr = go.gameObject.AddComponent<ScrollRect>();
             sr.viewport = viewport; sr.content = content;
             sr.horizontal = false; sr.vertical = true;
             sr.movementType = ScrollRect.MovementType.Elastic;
@@ -665,7 +665,7 @@ namespace MMO
             return line;
         }
 
-        public static TextMeshProUGUI Text(Transform parent, string name, string text, float size, Color color, TextAlignmentOptions align = TextAlignmentOptions.Center, bool title = false, bool outline = false)
+        public static TextMeshProUGUI Text(Transform parent, string name, string text, float size, Color color, TextAlignmentOptions align = TextAlignmentOptions.Center, bool title = false, bool outline = false, bool bold = false)
         {
             var go = Rect(parent, name).gameObject;
             var t = go.AddComponent<TextMeshProUGUI>();
@@ -678,6 +678,7 @@ namespace MMO
             t.fontSize = size;
             t.color = color;
             t.alignment = align;
+            if (bold) t.fontStyle = FontStyles.Bold;
             t.raycastTarget = false;
             t.overflowMode = TextOverflowModes.Overflow;
             if (outline)

@@ -625,8 +625,8 @@ namespace MMO
                 }
                 if (idx < 0) return;
                 taken.Add(idx);
-                // Only the first pick can become Unique, from level 20 and with a 15% chance.
-                var r = p == 0 && L >= 20 && Random.value < 0.15f ? Rarity.Unique : Rarity.Rare;
+                // Only the first pick can become a unique (Legendary), from level 20 and with a 15% chance.
+                var r = p == 0 && L >= 20 && Random.value < 0.15f ? Rarity.Legendary : Rarity.Rare;
                 // Keeps the chosen offer's base definition, rebuilt at the hero's level; the group
                 // name is what later marks it as a showpiece.
                 var rare = Gear(list[idx].Def, L, r, "Usta İşi");

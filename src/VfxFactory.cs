@@ -476,7 +476,7 @@ namespace MMO
         }
 
         // ---- Hit spark: flash + sparks; crits add a star flash ----
-        public static void HitSpark(Vector3 pos, Color color, bool crit)
+        public static void HitSpark(Vector3 pos, Color color, bool crit = false)
         {
             var rt = VfxRuntime.Get();
             if (rt == null) return;
@@ -519,7 +519,7 @@ namespace MMO
         }
 
         // ---- Nova by cast style ----
-        public static void Nova(Vector3 pos, Color color, float radius, string style)
+        public static void Nova(Vector3 pos, Color color, float radius, string style = "nova")
         {
             var rt = VfxRuntime.Get();
             if (rt == null) return;

@@ -1007,7 +1007,7 @@ namespace MMO
                 }
 
                 // Only the first stalker is Elite.
-                EnemyController.EliteKind kind = (i == 0) ? EnemyController.EliteKind.Elite : EnemyController.EliteKind.None;
+                EnemyController.EliteKind kind = (i == 0) ? EnemyController.EliteKind.Pack : EnemyController.EliteKind.None;
                 SpawnEventEnemy(stalkerDef, spawnPos, lvl, kind);
                 yield return new WaitForSeconds(0.15f);
             }
