@@ -30,9 +30,10 @@ namespace MMO.Host
             Application.SetPersistentDataPath(dataDir);
             Scenes.Register();
             EngineLoop.LoadFirstScene(ZoneDirectory.Village);
-            // Boot waits on the online check, which takes wall time: frames are paced while it runs
-            // (at most 600 frames) so its length in game time stays small.
-            for (int i = 0; i < 600 && !Booted; i++) { Frames(1); System.Threading.Thread.Sleep(5); }
+            // Boot waits on the online check, which takes wall time: until it has decided (at most
+            // 15 s), frames run in real time as in Unity.
+            var until = DateTime.UtcNow.AddSeconds(15);
+            while (!Booted && !EngineLoop.QuitRequested && DateTime.UtcNow < until) { Frames(1); System.Threading.Thread.Sleep(16); }
         }
 
         /// <summary>True once the game shows character creation or the character is in play.</summary>

@@ -112,7 +112,7 @@ namespace MMO.Host
             zone.bossPosition = camps.FirstOrDefault(c => c.enemyId == boss?.id)?.position ?? Vector3.zero;
             zone.layoutHash = 1;
 
-            var spawn = Obj("Spawn_default", Vector3.zero).AddComponent<SpawnPoint>();
+            var spawn = Obj("Spawn_default", new Vector3(0, 0, village ? -6 : 0)).AddComponent<SpawnPoint>();
             var gm = Obj("GameManager", Vector3.zero).AddComponent<GameManager>();
             gm.database = db;
             gm.playerPrefabMale = male;
@@ -141,12 +141,13 @@ namespace MMO.Host
                 Obj("Spawn_from_" + from, Around(i, links.Length, 54f)).AddComponent<SpawnPoint>().id = "from_" + from;
             }
 
-            if (village) Village(db); else Zone(band.x);
+            if (village) Village(db); else Zone(scene, band.x);
             foreach (var go in made) go.SetActive(true);
             made.Clear();
         }
 
-        /// <summary>The village square: traders, smith, healer, board, stash, quest folk, trainer, stew, altar, dummy.</summary>
+        /// <summary>The village square: traders, smith, healer, board, stash, quest folk, trainer, stew, altar, dummy, well
+        /// (the game adds its waypoint at the origin and its alchemist at (11.5, 11.5)).</summary>
         static void Village(GameDatabase db)
         {
             var roles = new[] { VendorRole.General, VendorRole.Weapons, VendorRole.Armor, VendorRole.Jeweler };
@@ -154,23 +155,24 @@ namespace MMO.Host
             for (int i = 0; i < roles.Length; i++)
             {
                 var r = roles[i]; var n = names[i];
-                Put<VendorInteractable>("Vendor_" + r, new Vector3(i < 2 ? 9 : -9, 0, i % 2 == 0 ? -3 : 3), v => { v.role = r; v.npcName = n; });
+                Put<VendorInteractable>("Vendor_" + r, new Vector3(i < 2 ? 10 : -10, 0, i % 2 == 0 ? -4 : 4), v => { v.role = r; v.npcName = n; });
             }
             Put<BlacksmithInteractable>("Blacksmith", new Vector3(0, 0, 10));
-            Put<HealerInteractable>("Healer", new Vector3(-5, 0, -9));
-            Put<BountyBoard>("BountyBoard", new Vector3(5, 0, -9));
-            Put<StashInteractable>("Stash", new Vector3(-10, 0, 8));
-            Put<PetTrainerInteractable>("PetTrainer", new Vector3(10, 0, 8));
-            Npc("Aldric", new Vector3(2.5f, 0, 2.5f), "Yaşlı Bilge Aldric", "villager", db?.GetQuest("q_village_wolves"));
-            Npc("Guard", new Vector3(-4, 0, 13), "Muhafız Tolga", "guard");
-            Npc("Hunter", new Vector3(13, 0, -2), "Avcı Rurik", "hunter");
-            Npc("Priest", new Vector3(-13, 0, -2), "Rahip Kaelen", "priest");
-            Npc("Sage", new Vector3(4, 0, 13), "Bilge Gorian", "sage");
-            Npc("Innkeeper", new Vector3(-12, 0, -8), "Hancı Varek", "innkeeper");
-            Npc("Dog", new Vector3(1, 0, -3), "Karabaş", "dog");
-            Put<TavernStew>("TavernStew", new Vector3(-10, 0, -10));
-            Put<TrialObelisk>("TrialAltar", new Vector3(0, 0, -14));
-            Put<TrainingDummy>("TrainingDummy", new Vector3(14, 0, -8));
+            Put<HealerInteractable>("Healer", new Vector3(-6, 0, -13));
+            Put<BountyBoard>("BountyBoard", new Vector3(6, 0, -13));
+            Put<StashInteractable>("Stash", new Vector3(-10, 0, 12));
+            Put<PetTrainerInteractable>("PetTrainer", new Vector3(4, 0, 18));
+            Npc("Aldric", new Vector3(3, 0, -3), "Yaşlı Bilge Aldric", "villager", db?.GetQuest("q_village_wolves"));
+            Npc("Guard", new Vector3(-4, 0, 18), "Muhafız Tolga", "guard");
+            Npc("Hunter", new Vector3(17, 0, 0), "Avcı Rurik", "hunter");
+            Npc("Priest", new Vector3(-17, 0, 0), "Rahip Kaelen", "priest");
+            Npc("Sage", new Vector3(14, 0, -10), "Bilge Gorian", "sage");
+            Npc("Innkeeper", new Vector3(-14, 0, -10), "Hancı Varek", "innkeeper");
+            Npc("Dog", new Vector3(5, 0, -8), "Karabaş", "dog");
+            Put<TavernStew>("TavernStew", new Vector3(-15, 0, -16));
+            Put<TrialObelisk>("TrialAltar", new Vector3(0, 0, -20));
+            Put<TrainingDummy>("TrainingDummy", new Vector3(18, 0, 8));
+            Obj("Fountain", new Vector3(-6, 0, -6));
             Obj("TownAmbience", Vector3.zero).AddComponent<TownAmbience>();
         }
 
@@ -180,9 +182,11 @@ namespace MMO.Host
             n.gameObject.AddComponent<NpcAmbientBarks>();
         }
 
-        /// <summary>A zone's shrine and chests, at the zone's level.</summary>
-        static void Zone(int level)
+        /// <summary>A zone's shrine and chests, at the zone's level; lava pools on the mountain.</summary>
+        static void Zone(string scene, int level)
         {
+            if (scene == ZoneDirectory.Ash)
+                Obj("Lava", new Vector3(-20, 0, -35)).AddComponent<LavaHazard>().pools.Add(new LavaHazard.Pool { x = -20, z = -35, radius = 5 });
             Put<WorldShrine>("Shrine", new Vector3(-12, 0, -30), s => s.shrineType = (ShrineType)(level % 4));
             Put<WorldChest>("Chest_Iron", new Vector3(-45, 0, 45), c => { c.tier = ChestTier.Iron; c.level = level; });
             Put<WorldChest>("Chest_Cursed", new Vector3(45, 0, -45), c => { c.tier = ChestTier.Cursed; c.level = level; });

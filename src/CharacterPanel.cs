@@ -204,15 +204,18 @@ namespace MMO
 
         void Equip(PlayerController p, ItemInstance it)
         {
-            if (p.Equipment.Equip(it, out string err)) { Pick(it, true); Say("Kuşanıldı: " + it.Name, true); }
+            if (p.Equipment.Equip(it, out string err)) { Moved(); Pick(it, true); Say("Kuşanıldı: " + it.Name, true); }
             else Say(err, false);
         }
 
         void Unequip(PlayerController p, ItemInstance it)
         {
-            if (p.Equipment.Unequip(it.Def.slot)) { Pick(it, false); Say("Çıkarıldı: " + it.Name, true); }
+            if (p.Equipment.Unequip(it.Def.slot)) { Moved(); Pick(it, false); Say("Çıkarıldı: " + it.Name, true); }
             else Say("Çanta dolu! Önce yer aç.", false);
         }
+
+        /// <summary>Gear the player moved into the bag is not new, though HUD would count it as unseen.</summary>
+        void Moved() => hud.MarkItemsSeen();
 
         void Drink(ItemInstance it)
         {

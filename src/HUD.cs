@@ -1057,9 +1057,9 @@ namespace MMO
             dialogueAccept.gameObject.SetActive(accept != null);
             // A null label falls back to the default caption "Kabul" (and "Tamam" for turn-in
             // below).
-            if (accept != null) dialogueAccept.GetComponentInChildren<TextMeshProUGUI>().text = acceptLabel ?? "Kabul";
+            if (accept != null) dialogueAccept.GetComponentInChildren<TextMeshProUGUI>(true).text = acceptLabel ?? "Kabul";
             dialogueTurnIn.gameObject.SetActive(turnIn != null);
-            if (turnIn != null) dialogueTurnIn.GetComponentInChildren<TextMeshProUGUI>().text = turnInLabel ?? "Tamam";
+            if (turnIn != null) dialogueTurnIn.GetComponentInChildren<TextMeshProUGUI>(true).text = turnInLabel ?? "Tamam";
             // Primary action at the right edge; a secondary action sits to its left.
             var turnInRt = dialogueTurnIn.transform as RectTransform;
             var acceptRt = dialogueAccept.transform as RectTransform;

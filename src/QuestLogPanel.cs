@@ -1,8 +1,9 @@
 /*
- * The quest log (L/J and the tracker). Five fixed rows, filled from QuestManager on every open and
- * after every action: the main quest (chapter, objective, progress), up to MaxSideQuests side
- * quests and the bounty. Each held entry can be tracked or untracked (SetTracked) and abandoned
- * after HUD.Confirm asks. Opening and closing tell HUD through OnPanelStateChanged.
+ * The quest log (L/J and the tracker). Five fixed rows, filled from QuestManager on open and on
+ * every change while open: the main quest (chapter, objective, progress), up to MaxSideQuests side
+ * quests (objective) and the bounty (count, reward). Each held entry can be tracked or untracked
+ * (SetTracked) and abandoned after HUD.Confirm asks. Opening and closing tell HUD through
+ * OnPanelStateChanged.
  */
 using System;
 using UnityEngine;
@@ -17,6 +18,8 @@ namespace MMO
         readonly HUD hud;
         readonly GameObject root;
         readonly Row[] rows = new Row[QuestManager.MaxSideQuests + 2];
+        /// <summary>The manager whose OnChanged refreshes the open log; dropped on Close.</summary>
+        QuestManager bound;
 
         public bool IsOpen => root.activeSelf;
 
@@ -55,6 +58,8 @@ namespace MMO
         public void Toggle() { if (IsOpen) Close(); else Show(); }
         void Show()
         {
+            bound = QuestManager.Instance;
+            if (bound != null) bound.OnChanged += Refresh;
             Refresh();
             root.transform.SetAsLastSibling();
             root.SetActive(true);
@@ -63,6 +68,8 @@ namespace MMO
         public void Close()
         {
             if (!IsOpen) return;
+            if (bound != null) bound.OnChanged -= Refresh;
+            bound = null;
             root.SetActive(false);
             hud.OnPanelStateChanged();
         }
@@ -82,7 +89,7 @@ namespace MMO
                 string hint = qm.ActiveTravelHint;
                 Set(rows[0], 150f, q.title + " " + QuestManager.LevelTag(q),
                     QuestDefinition.ChapterName(q.chapter) + "\n" + step + "\nİlerleme: " + Mathf.Min(qm.kills, q.requiredKills) + "/" + q.requiredKills + (hint.Length > 0 ? "  <color=#C8B890>" + hint + "</color>" : ""),
-                    q.id, () => Ask("Ana görevi iptal et", q.title, qm.AbandonMain));
+                    q.id, () => Ask("Ana görevi iptal et", q.title, () => { if (qm.active == q) qm.AbandonMain(); }));
             }
             for (int i = 0; i < QuestManager.MaxSideQuests; i++)
             {
@@ -90,8 +97,7 @@ namespace MMO
                 var d = s != null ? QuestManager.Def(s) : null;
                 if (d != null)
                     Set(rows[i + 1], 110f, "Yan görev: " + d.title,
-                        (QuestManager.SideDone(s) ? "<color=#9BFF9B>Tamamlandı - " + (string.IsNullOrEmpty(d.giverName) ? "görev vericiye dön" : d.giverName + " ile konuş") + "</color>" : d.ObjectiveLine(s.kills))
-                        + "\nİlerleme: " + Mathf.Min(s.kills, d.requiredKills) + "/" + d.requiredKills,
+                        (QuestManager.SideDone(s) ? "<color=#9BFF9B>Tamamlandı - " + (string.IsNullOrEmpty(d.giverName) ? "görev vericiye dön" : d.giverName + " ile konuş") + "</color>" : d.ObjectiveLine(s.kills)),
                         d.id, () => Ask("Yan görevi iptal et", d.title, () => qm.AbandonSide(d.id)));
                 else if (i == 0 && qm.sides.Count == 0)
                     Set(rows[1], 80f, "Yan görev yok", "Köylülerin başındaki sarı ! işaretine bak.", null, null);
@@ -133,19 +139,14 @@ namespace MMO
         {
             var qm = QuestManager.Instance;
             if (qm == null || r.key == null) return;
-            qm.SetTracked(r.key, !qm.IsTracked(r.key));
             SoundManager.Play("click", 0.5f, 0.08f);
-            Refresh();
+            qm.SetTracked(r.key, !qm.IsTracked(r.key));
         }
 
         /// <summary>Abandons only after the player confirms; the log then shows the new state.</summary>
         void Ask(string title, string what, Action abandon)
         {
-            hud.Confirm(title, "\"" + what + "\" iptal edilsin mi? İlerlemen silinir.", "İptal Et", true, () =>
-            {
-                abandon();
-                if (IsOpen) Refresh();
-            });
+            hud.Confirm(title, "\"" + what + "\" iptal edilsin mi? İlerlemen silinir.", "İptal Et", true, abandon);
         }
     }
 }

@@ -7,6 +7,7 @@
  * quantity. While open, the panel follows the vendor's OnStockChanged and the bag's OnChanged and
  * redraws once on its next Update; the restock countdown is redrawn each second.
  */
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
@@ -133,7 +134,7 @@ namespace MMO
             dirty = false;
             if (vendor == null || bag == null) return;
             // A row that left its list (sold, bought, restocked) is unpicked.
-            if (selected is VendorOffer so && !Contains(vendor.Offers, so)) selected = null;
+            if (selected is VendorOffer so && !vendor.Offers.Contains(so)) selected = null;
             if (selected is ItemInstance si && !bag.items.Contains(si)) selected = null;
             if (selected is BuybackEntry sb && !VendorInteractable.Buyback.Contains(sb)) selected = null;
             for (int i = 0; i < tabs.Length; i++) UIFactory.SetButtonEnabled(tabs[i], i != tab);
@@ -180,12 +181,6 @@ namespace MMO
             ShowDetail();
         }
 
-        static bool Contains(System.Collections.Generic.IReadOnlyList<VendorOffer> list, VendorOffer o)
-        {
-            for (int i = 0; i < list.Count; i++) if (list[i] == o) return true;
-            return false;
-        }
-
         void Row(string name, ItemInstance it, string price, object key, ref float y)
         {
             if (it == null) return;
@@ -194,7 +189,7 @@ namespace MMO
             var b = UIFactory.StyledButton(content, name, label, Vector2.up, Vector2.up, new Vector2(0f, -y), new Vector2(556f, 50f),
                 () => { selected = key; qty = 1; status.text = ""; Refresh(); },
                 key == selected ? UIFactory.ButtonStyle.Primary : UIFactory.ButtonStyle.Normal, 20f);
-            b.GetComponentInChildren<TextMeshProUGUI>().alignment = TextAlignmentOptions.Left;
+            b.GetComponentInChildren<TextMeshProUGUI>(true).alignment = TextAlignmentOptions.Left;
             y += 56f;
         }
 
@@ -204,7 +199,7 @@ namespace MMO
             ItemInstance it = selected is VendorOffer o ? o.item : selected is BuybackEntry e ? e.item : selected as ItemInstance;
             bool stack = selected is VendorOffer so && so.unlimited && so.Def != null && so.Def.stackable;
             minus.gameObject.SetActive(stack); plus.gameObject.SetActive(stack); qtyText.gameObject.SetActive(stack);
-            action.GetComponentInChildren<TextMeshProUGUI>().text = ActionNames[tab];
+            action.GetComponentInChildren<TextMeshProUGUI>(true).text = ActionNames[tab];
             UIFactory.SetButtonEnabled(action, it != null);
             if (it == null) { detail.text = vendor.ShopHint; return; }
             var sb = new System.Text.StringBuilder();

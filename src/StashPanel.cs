@@ -111,7 +111,7 @@ namespace MMO
                 string label = "<color=" + RarityColors.Hex(it.rarity) + ">" + it.Name + "</color>" + (it.quantity > 1 ? " ×" + it.quantity : "");
                 var b = UIFactory.StyledButton(content, prefix + i, label, Vector2.up, Vector2.up, new Vector2(0f, -y), new Vector2(476f, 48f),
                     () => onClick(it), UIFactory.ButtonStyle.Normal, 19f);
-                b.GetComponentInChildren<TextMeshProUGUI>().alignment = TextAlignmentOptions.Left;
+                b.GetComponentInChildren<TextMeshProUGUI>(true).alignment = TextAlignmentOptions.Left;
                 y += 54f;
             }
             if (y == 0f)

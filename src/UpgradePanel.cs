@@ -18,7 +18,7 @@ namespace MMO
     {
         readonly HUD hud;
         readonly GameObject root;
-        readonly TextMeshProUGUI greeting, detail, status;
+        readonly TextMeshProUGUI title, greeting, detail, status;
         readonly RectTransform content;
         readonly Button upgrade, addSocket, salvage, socket, unsocket, combine;
         readonly Button[] removeGem = new Button[BlacksmithInteractable.MaxSockets], replaceGem = new Button[BlacksmithInteractable.MaxSockets];
@@ -33,7 +33,7 @@ namespace MMO
             this.hud = hud;
             var c = new Vector2(0.5f, 0.5f);
             root = UIFactory.Panel(panelRoot, "UpgradePanel", c, c, Vector2.zero, new Vector2(1100f, 760f)).gameObject;
-            UIFactory.Header(root.transform, "DEMİRCİ", Close);
+            title = UIFactory.Header(root.transform, "DEMİRCİ", Close);
             greeting = UIFactory.Text(root.transform, "Greeting", "", 19f, UITheme.InkDim, TextAlignmentOptions.Left);
             UIFactory.Place(greeting.rectTransform, Vector2.up, Vector2.up, new Vector2(40f, -84f), new Vector2(1020f, 32f));
             UIFactory.ScrollList(root.transform, "List", Vector2.up, Vector2.up, new Vector2(40f, -124f), new Vector2(460f, 470f), out content);
@@ -46,7 +46,7 @@ namespace MMO
             salvage = Btn("Salvage", "Parçala", 888f, -492f, 172f, () => Run("salvage"));
             socket = Btn("SocketGem", "Mücevher Tak", 520f, -552f, 172f, () => Run("gem"));
             unsocket = Btn("Unsocket", "Tümünü Çıkar", 704f, -552f, 172f, () => Run("unsocket"));
-            combine = Btn("Combine", "Birleştir (3→1)", 888f, -552f, 172f, () => Run("combine"));
+            combine = Btn("Combine", "Birleştir", 888f, -552f, 172f, () => Run("combine"));
             for (int i = 0; i < removeGem.Length; i++)
             {
                 int idx = i;
@@ -65,6 +65,7 @@ namespace MMO
         {
             if (s == null || PlayerController.Instance == null) return;
             smith = s;
+            title.text = s.npcName;
             greeting.text = "<i>" + s.Greeting + "</i>";
             status.text = "";
             item = null; gemId = null;
@@ -140,7 +141,7 @@ namespace MMO
         {
             var b = UIFactory.StyledButton(content, name, label, Vector2.up, Vector2.up, new Vector2(0f, -y), new Vector2(436f, 48f), onClick,
                 picked ? UIFactory.ButtonStyle.Primary : UIFactory.ButtonStyle.Normal, 19f);
-            b.GetComponentInChildren<TextMeshProUGUI>().alignment = TextAlignmentOptions.Left;
+            b.GetComponentInChildren<TextMeshProUGUI>(true).alignment = TextAlignmentOptions.Left;
             y += 54f;
         }
 

@@ -11,6 +11,7 @@ using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 
 namespace GameServer
 {
@@ -28,8 +29,10 @@ namespace GameServer
         public static WebApplication Build(string[] args)
         {
             var builder = WebApplication.CreateBuilder(args);
+            builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             string configFile = builder.Configuration["config"];
             var app = builder.Build();
+            app.Use(async (ctx, next) => { await next(); Console.WriteLine($"{ctx.Request.Method} {ctx.Request.Path}{ctx.Request.QueryString} -> {ctx.Response.StatusCode}"); });
             var gate = new object();
             var byDevice = new Dictionary<string, Account>();
             var tokens = new Dictionary<string, Account>();
@@ -40,19 +43,19 @@ namespace GameServer
                 catch (Exception e) { Console.Error.WriteLine("config " + configFile + ": " + e.Message); return new JsonObject(); }
             }
             List<JsonNode> List(string key) => (Config()[key] as JsonArray)?.ToList() ?? new List<JsonNode>();
-            IResult Error(int status, string error, object extra = null) => Results.Json(extra ?? new { error }, statusCode: status);
+            IResult Error(int status, object body) => Results.Json(body, statusCode: status);
             // A ban names a device id or an account id: {"id", "reason", "until" (ISO time)}.
             IResult Banned(Account a)
             {
                 var ban = List("bans").Find(b => (string)b["id"] == a.DeviceId || (string)b["id"] == a.Id);
-                return ban == null ? null : Error(403, "banned", new { error = "banned", reason = (string)ban["reason"], until = (string)ban["until"] });
+                return ban == null ? null : Error(403, new { error = "banned", reason = (string)ban["reason"], until = (string)ban["until"] });
             }
             IResult Auth(HttpRequest r, Func<Account, IResult> then)
             {
                 string h = r.Headers.Authorization;
                 lock (gate)
                 {
-                    if (h == null || !h.StartsWith("Bearer ") || !tokens.TryGetValue(h.Substring(7), out var a)) return Error(401, "unauthorized");
+                    if (h == null || !h.StartsWith("Bearer ") || !tokens.TryGetValue(h.Substring(7), out var a)) return Error(401, new { error = "unauthorized" });
                     return Banned(a) ?? then(a);
                 }
             }
@@ -72,12 +75,12 @@ namespace GameServer
 
             app.MapPost("/api/auth/guest", (GuestLogin b) =>
             {
-                if (string.IsNullOrEmpty(b.deviceId) || string.IsNullOrEmpty(b.deviceSecret)) return Error(400, "deviceId and deviceSecret needed");
+                if (string.IsNullOrEmpty(b.deviceId) || string.IsNullOrEmpty(b.deviceSecret)) return Error(400, new { error = "deviceId and deviceSecret needed" });
                 lock (gate)
                 {
                     bool isNew = !byDevice.TryGetValue(b.deviceId, out var a);
                     if (isNew) byDevice[b.deviceId] = a = new Account { Id = "acc_" + Hex(6), DeviceId = b.deviceId, Secret = b.deviceSecret };
-                    else if (a.Secret != b.deviceSecret) return Error(401, "device secret mismatch");
+                    else if (a.Secret != b.deviceSecret) return Error(401, new { error = "device secret mismatch" });
                     var ban = Banned(a);
                     if (ban != null) return ban;
                     string token = Hex(24);
@@ -90,19 +93,19 @@ namespace GameServer
                 .Select(i => new { slot = i, revision = a.Slots[i].Revision, name = a.Slots[i].Name, level = a.Slots[i].Level }))));
 
             app.MapGet("/api/characters/{slot:int}", (int slot, HttpRequest r) => Auth(r, a =>
-                slot < 0 || slot > 2 || a.Slots[slot].SaveJson == null ? Error(404, "no such character")
+                slot < 0 || slot > 2 || a.Slots[slot].SaveJson == null ? Error(404, new { error = "no such character" })
                     : Results.Json(new { slot, revision = a.Slots[slot].Revision, saveJson = a.Slots[slot].SaveJson })));
 
             // A stale baseRevision against a stored copy answers 409 with that copy; claimed mail ids count once accepted.
             app.MapPut("/api/characters/{slot:int}", (int slot, SaveUpload b, HttpRequest r) => Auth(r, a =>
             {
-                if (slot < 0 || slot > 2) return Error(404, "no such slot");
+                if (slot < 0 || slot > 2) return Error(404, new { error = "no such slot" });
                 JsonObject save;
                 try { save = JsonNode.Parse(b.saveJson ?? "") as JsonObject; } catch (Exception) { save = null; }
-                if (save == null) return Error(422, "saveJson is not a save");
+                if (save == null) return Error(422, new { error = "saveJson is not a save" });
                 var s = a.Slots[slot];
                 if (s.SaveJson != null && b.baseRevision != s.Revision)
-                    return Error(409, "conflict", new { error = "conflict", serverRevision = s.Revision, saveJson = s.SaveJson });
+                    return Error(409, new { error = "conflict", serverRevision = s.Revision, saveJson = s.SaveJson });
                 s.Revision++;
                 s.SaveJson = b.saveJson;
                 s.Name = (string)save["profile"]?["name"] ?? "";
@@ -113,7 +116,7 @@ namespace GameServer
 
             app.MapDelete("/api/characters/{slot:int}", (int slot, HttpRequest r) => Auth(r, a =>
             {
-                if (slot < 0 || slot > 2 || a.Slots[slot].SaveJson == null) return Error(404, "no such character");
+                if (slot < 0 || slot > 2 || a.Slots[slot].SaveJson == null) return Error(404, new { error = "no such character" });
                 a.Slots[slot].SaveJson = null;
                 return Results.NoContent();
             }));
