@@ -51,6 +51,21 @@ namespace MMO.Tests
 
         public static void Seconds(float s) => Game.Frames(Mathf.RoundToInt(s * 60f));
 
+        /// <summary>
+        /// Plays on until the condition holds, checked every half second of game time; frames are
+        /// paced a little so web replies can arrive. False when wallSeconds pass first.
+        /// </summary>
+        public static bool Until(Func<bool> done, float wallSeconds = 30f)
+        {
+            var end = DateTime.UtcNow.AddSeconds(wallSeconds);
+            while (!done())
+            {
+                if (DateTime.UtcNow > end) return false;
+                for (int i = 0; i < 30; i++) { Game.Frames(1); System.Threading.Thread.Sleep(1); }
+            }
+            return true;
+        }
+
         /// <summary>Moves the player to a point, as a teleport would (the controller keeps it on the ground).</summary>
         public static void Teleport(Vector3 p)
         {
