@@ -29,9 +29,10 @@ namespace MMO
 
         void Update()
         {
-            if (grabbed || Mathf.Abs(spin) < 1f) return;
-            transform.Rotate(0f, spin * Time.unscaledDeltaTime, 0f, Space.World);
-            spin = Mathf.Lerp(spin, 0f, Friction * Time.unscaledDeltaTime);
+            float dt = Time.unscaledDeltaTime;
+            if (!grabbed && Mathf.Abs(spin) >= 1f) transform.Rotate(0f, spin * dt, 0f, Space.World);
+            // The speed also fades while the pointer is held still, so a late release does not fling.
+            spin = Mathf.Lerp(spin, 0f, Friction * dt);
         }
     }
 }

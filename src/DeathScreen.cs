@@ -44,9 +44,10 @@ namespace MMO
         /// <summary>Records who hurt the player last, for the "killed by" line.</summary>
         public void NoteHit(GameObject source, float amount)
         {
-            if (source == null || amount <= 0f) return;
-            var ec = source.GetComponentInParent<EnemyController>();
-            lastKiller = ec != null ? ec.DisplayName : source.name;
+            if (amount <= 0f) return;
+            // Hazards hit with no source, so an older attacker is not named for them.
+            var ec = source != null ? source.GetComponentInParent<EnemyController>() : null;
+            lastKiller = ec != null ? ec.DisplayName : source != null ? source.name : null;
         }
 
         public void Show()
