@@ -367,7 +367,7 @@ namespace MMO
                 UIFactory.Place(goldTxt.rectTransform, new UnityEngine.Vector2(0.5f, 1f), new UnityEngine.Vector2(0.5f, 1f), new UnityEngine.Vector2(0f, -324f), new UnityEngine.Vector2(320f, 28f));
 
                 // Play Button
-                UIFactory.StyledButton(cardGo.transform, "PlayBtn_" + slotIndex, Localization.Tr("OYNA", "PLAY"), new UnityEngine.Vector2(0.5f, 0f), new UnityEngine.Vector2(0.5f, 0f), new UnityEngine.Vector2(0f, 96f), new UnityEngine.Vector2(260f, 62f), delegate
+                UIFactory.StyledButton(cardGo.transform, "PlayBtn", Localization.Tr("OYNA", "PLAY"), new UnityEngine.Vector2(0.5f, 0f), new UnityEngine.Vector2(0.5f, 0f), new UnityEngine.Vector2(0f, 96f), new UnityEngine.Vector2(260f, 62f), delegate
                 {
                     // Close runs before the slot switch, so the onClosed callback fires and the
                     // panel is hidden before SwitchCharacterSlot is called.
@@ -378,7 +378,7 @@ namespace MMO
                 }, UIFactory.ButtonStyle.Primary, 24f);
 
                 // Delete Character Button
-                UIFactory.StyledButton(cardGo.transform, "DeleteBtn_" + slotIndex, Localization.Tr("Karakteri Sil", "Delete Character"), new UnityEngine.Vector2(0.5f, 0f), new UnityEngine.Vector2(0.5f, 0f), new UnityEngine.Vector2(0f, 32f), new UnityEngine.Vector2(220f, 44f), delegate
+                UIFactory.StyledButton(cardGo.transform, "DeleteBtn", Localization.Tr("Karakteri Sil", "Delete Character"), new UnityEngine.Vector2(0.5f, 0f), new UnityEngine.Vector2(0.5f, 0f), new UnityEngine.Vector2(0f, 32f), new UnityEngine.Vector2(220f, 44f), delegate
                 {
                     // Passes the name captured when this card was built into the confirmation
                     // text.
@@ -418,7 +418,7 @@ namespace MMO
                 UIFactory.Place(desc.rectTransform, new UnityEngine.Vector2(0.5f, 1f), new UnityEngine.Vector2(0.5f, 1f), new UnityEngine.Vector2(0f, -285f), new UnityEngine.Vector2(280f, 60f));
 
                 // Create Character Button
-                UIFactory.StyledButton(cardGo.transform, "CreateBtn_" + slotIndex, Localization.Tr("+ YENİ KARAKTER", "+ CREATE CHARACTER"), new UnityEngine.Vector2(0.5f, 0f), new UnityEngine.Vector2(0.5f, 0f), new UnityEngine.Vector2(0f, 80f), new UnityEngine.Vector2(280f, 66f), delegate
+                UIFactory.StyledButton(cardGo.transform, "CreateBtn", Localization.Tr("+ YENİ KARAKTER", "+ CREATE CHARACTER"), new UnityEngine.Vector2(0.5f, 0f), new UnityEngine.Vector2(0.5f, 0f), new UnityEngine.Vector2(0f, 80f), new UnityEngine.Vector2(280f, 66f), delegate
                 {
                     // As with Play, the panel closes and the callback fires before creation starts
                     // for this slot.

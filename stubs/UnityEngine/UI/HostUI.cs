@@ -106,7 +106,20 @@ namespace UnityEngine.UI
         /// given one (case and accents ignored), else the topmost whose label or name contains it.</summary>
         public static GameObject Find(string labelOrName)
         {
-            var items = Visible();
+            // "Ancestor/label" looks only under the named ancestor (e.g. "SlotCard_1/OYNA").
+            int cut = labelOrName.IndexOf('/');
+            if (cut > 0)
+            {
+                string under = labelOrName.Substring(0, cut);
+                var found = Find(labelOrName.Substring(cut + 1), t => { for (; t != null; t = t.parent) if (t.name == under) return true; return false; });
+                return found;
+            }
+            return Find(labelOrName, t => true);
+        }
+
+        static GameObject Find(string labelOrName, System.Func<Transform, bool> where)
+        {
+            var items = Visible().Where(it => where(it.gameObject.transform)).ToList();
             items.Reverse();
             var cmp = CultureInfo.InvariantCulture.CompareInfo;
             const CompareOptions opt = CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace;
