@@ -463,6 +463,8 @@ namespace MMO
                 if (player != null) IsoCamera.Instance.target = player.transform;
                 IsoCamera.Instance.SnapToTarget();
             }
+            // A pet chosen at the trainer comes along into every scene; its Start restores the kind.
+            if (player != null && PetCompanion.Instance == null && PlayerPrefs.HasKey("ActivePetKind")) new GameObject("PetCompanion").AddComponent<PetCompanion>();
             if (HUD.Instance != null) HUD.Instance.SetVisible(true);
             if (HUD.Instance != null && ZoneInfo.Instance != null) HUD.Instance.ShowZoneTitle(ZoneInfo.Instance.displayName, "");
             if (ZoneAtmosphere.Instance != null) ZoneAtmosphere.Instance.BuildAtmosphereForCurrentScene();
