@@ -177,7 +177,7 @@ namespace MMO
                 y = 40f;
             }
             content.sizeDelta = new Vector2(0f, y);
-            purse.text = string.Format("Altın: {0:N0}    Çanta: {1}/{2}", bag.gold, bag.items.Count, bag.capacity);
+            purse.text = string.Format(UIText.TR, "Altın: {0:N0}    Çanta: {1}/{2}", bag.gold, bag.items.Count, bag.capacity);
             ShowDetail();
         }
 
@@ -215,12 +215,12 @@ namespace MMO
             {
                 int price = vendor.BuyPrice(vo);
                 qtyText.text = "Adet: " + qty;
-                sb.Append("\n<b>Fiyat: ").Append(price.ToString("N0")).Append(" altın");
-                if (stack && qty > 1) sb.Append("  (toplam ").Append((price * qty).ToString("N0")).Append(')');
+                sb.Append("\n<b>Fiyat: ").Append(price.ToString("N0", UIText.TR)).Append(" altın");
+                if (stack && qty > 1) sb.Append("  (toplam ").Append((price * qty).ToString("N0", UIText.TR)).Append(')');
                 sb.Append("</b>");
             }
-            else if (selected is BuybackEntry be) sb.Append("\n<b>Geri alma: ").Append(be.price.ToString("N0")).Append(" altın</b>");
-            else sb.Append("\n<b>Satış: ").Append(vendor.SellPrice(it).ToString("N0")).Append(" altın</b>");
+            else if (selected is BuybackEntry be) sb.Append("\n<b>Geri alma: ").Append(be.price.ToString("N0", UIText.TR)).Append(" altın</b>");
+            else sb.Append("\n<b>Satış: ").Append(vendor.SellPrice(it).ToString("N0", UIText.TR)).Append(" altın</b>");
             detail.text = sb.ToString();
         }
 
@@ -237,7 +237,7 @@ namespace MMO
                 var it = (ItemInstance)selected;
                 int paid = vendor.Sell(pc, it);
                 ok = paid > 0;
-                msg = ok ? "Satıldı: " + it.Name + (it.quantity > 1 ? " ×" + it.quantity : "") + " (+" + paid.ToString("N0") + " altın)" : "Bu eşya satılamadı";
+                msg = ok ? "Satıldı: " + it.Name + (it.quantity > 1 ? " ×" + it.quantity : "") + " (+" + paid.ToString("N0", UIText.TR) + " altın)" : "Bu eşya satılamadı";
             }
             status.color = ok ? UITheme.Positive : UITheme.Negative;
             status.text = msg;

@@ -162,9 +162,9 @@ namespace MMO
                       .Append(UpgradeSystem.CostText(item)).Append(" · ").Append(UpgradeSystem.ChanceText(item)).Append('\n')
                       .Append(UpgradeSystem.NextStepText(item)).Append('\n');
                 sb.Append("<b>Yuvalar:</b> ").Append(item.sockets).Append('/').Append(BlacksmithInteractable.MaxSocketsFor(item));
-                if (BlacksmithInteractable.CanAddSocket(item)) sb.Append(" · yeni yuva ").Append(BlacksmithInteractable.AddSocketCost(item).ToString("N0")).Append(" altın");
-                if (gems > 0) sb.Append(" · taş çıkarma ").Append(BlacksmithInteractable.RemoveGemCost(item).ToString("N0")).Append(" altın (tümü ")
-                    .Append(BlacksmithInteractable.UnsocketCostFor(item).ToString("N0")).Append(')');
+                if (BlacksmithInteractable.CanAddSocket(item)) sb.Append(" · yeni yuva ").Append(BlacksmithInteractable.AddSocketCost(item).ToString("N0", UIText.TR)).Append(" altın");
+                if (gems > 0) sb.Append(" · taş çıkarma ").Append(BlacksmithInteractable.RemoveGemCost(item).ToString("N0", UIText.TR)).Append(" altın (tümü ")
+                    .Append(BlacksmithInteractable.UnsocketCostFor(item).ToString("N0", UIText.TR)).Append(')');
                 sb.Append("\n<b>Parçala:</b> ").Append(worn ? "önce çıkar" : SalvageSystem.PreviewText(item)).Append('\n');
             }
             if (gemId != null)
@@ -173,9 +173,9 @@ namespace MMO
                 var next = GemSystem.Get(GemSystem.NextTierId(gemId) ?? "");
                 sb.Append("\n<b>Seçili mücevher:</b> ").Append(g != null ? g.name : gemId).Append(" ×").Append(pc.Inventory.Count(gemId));
                 if (next != null) sb.Append(" · 3 → ").Append(next.name).Append(", ")
-                    .Append(GemSystem.CombineCost(gemId, pc.Stats != null ? pc.Stats.level : 1).ToString("N0")).Append(" altın");
+                    .Append(GemSystem.CombineCost(gemId, pc.Stats != null ? pc.Stats.level : 1).ToString("N0", UIText.TR)).Append(" altın");
             }
-            sb.Append("\n<color=#E5C878>Altın: ").Append(pc.Inventory.gold.ToString("N0")).Append("</color>");
+            sb.Append("\n<color=#E5C878>Altın: ").Append(pc.Inventory.gold.ToString("N0", UIText.TR)).Append("</color>");
             detail.text = sb.ToString();
             bool has = item != null;
             foreach (var b in new[] { upgrade, addSocket, salvage, unsocket }) UIFactory.SetButtonEnabled(b, has);
