@@ -102,7 +102,9 @@ namespace MMO.Tests
             Play.Teleport(new Vector3(-25, 0, -19));
             var pack = Fight.Alive("puglin_charger");
             for (int i = 0; i < 10 && !pack.Any(e => e.Health.current < e.Health.maxHealth); i++) Play.Do("key mouse 1");
-            Assert.Contains(pack, e => e.Health.current < e.Health.maxHealth);
+            var hurt = pack.First(e => e.Health.current < e.Health.maxHealth);
+            // Its nameplate shows the lower health.
+            Assert.Contains(Mathf.CeilToInt(hurt.Health.current) + "/" + Mathf.CeilToInt(hurt.Health.maxHealth), Play.Screen());
             for (int i = 0; i < 15 && !pack.Any(e => e.IsDead); i++) Play.Do("key mouse 1");
             Assert.Contains(pack, e => e.IsDead);
         }

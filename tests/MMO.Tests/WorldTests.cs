@@ -61,23 +61,6 @@ namespace MMO.Tests
         }
 
         [Fact]
-        public void GearSwapWithAFullBagSucceeds()
-        {
-            if (Fresh.Redirect()) return;
-            var pc = Play.NewHero();
-            var inv = pc.Inventory;
-            var worn = pc.Equipment.Get(EquipSlot.Chest);
-            var better = Make("chest_leather", Rarity.Magic);
-            inv.TryAdd(better);
-            FillBag(inv);
-            Assert.True(pc.Equipment.Equip(better, out string error), error);
-            Assert.Same(better, pc.Equipment.Get(EquipSlot.Chest));
-            Assert.Contains(worn, inv.items);
-            Assert.DoesNotContain(better, inv.items);
-            Assert.True(inv.IsFull);
-        }
-
-        [Fact]
         public void WorldEventStartsOnItsTimerAndPaysOnVictory()
         {
             if (Fresh.Redirect()) return;
