@@ -28,6 +28,9 @@ namespace MMO.Host
             dataDir = Path.GetFullPath(dataDir);
             Directory.CreateDirectory(dataDir);
             Application.SetPersistentDataPath(dataDir);
+            // The game's server is reached on this machine (the stand-in's default port), never at the address in the code.
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("ROS_SERVER_URL")))
+                Environment.SetEnvironmentVariable("ROS_SERVER_URL", "http://127.0.0.1:5080");
             Scenes.Register();
             EngineLoop.LoadFirstScene(ZoneDirectory.Village);
             // Boot waits on the online check, which takes wall time: until it has decided (at most
