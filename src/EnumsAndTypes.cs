@@ -74,9 +74,10 @@ namespace MMO
     public enum EnemyAffix { Vampiric, Frozen, Molten, Arcane, Shielding, Teleporter, Fast, Juggernaut, Electrified, Toxic }
     /// <summary>
     /// Ordered by worth, because WorldChest compares tiers: from Gold up a chest drops dust instead
-    /// of iron and looks bigger, and Cursed is the top.
+    /// of iron and looks bigger, and Cursed is the top. Silver, Rare and Epic, asked for by trials
+    /// and world events, name the tier of the same worth.
     /// </summary>
-    public enum ChestTier { Wood, Iron, Silver, Gold, Rare, Epic, Cursed }
+    public enum ChestTier { Wood, Iron, Gold, Cursed, Silver = Iron, Rare = Gold, Epic = Cursed }
 
     [Serializable]
     public struct ZonePoiInfo

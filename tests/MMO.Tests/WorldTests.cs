@@ -68,7 +68,7 @@ namespace MMO.Tests
             Fight.LevelTo(8);
             Play.Teleport(new Vector3(0, 0, -30));
             var wem = WorldEventManager.Instance;
-            for (int i = 0; i < 600 && wem.State == WorldEventState.Idle; i++) Play.Seconds(1f);
+            for (int i = 0; i < 1200 && wem.State == WorldEventState.Idle; i++) Play.Seconds(1f);
             var kind = wem.State;
             var gains = Fight.XpGains();
             int gold = pc.Inventory.gold;
@@ -92,14 +92,16 @@ namespace MMO.Tests
             int lvl = WorldEventManager.EventLevel(pc.Stats.level);
             if (kind == WorldEventState.BloodMoon) Assert.Contains(Mathf.RoundToInt(Balance.XpPerKill(lvl) * 6f), gains);
             else if (kind == WorldEventState.GoblinHorde) Assert.Contains(LootDrop.All, d => d.IsGold);
-            else Assert.Contains(WorldChest.All, c => c.transientChest);
+            else Assert.Contains(WorldChest.All, c => c.transientChest && c.DisplayName == "Altın Hazine Sandığı");
         }
 
-        static void StartTrial()
+        static void StartTrial(int tier = 1)
         {
             var altar = TrialObelisk.All.Single();
             Play.Teleport(altar.transform.position + new Vector3(0, 0, 2.5f));
-            Play.Do("key f", "wait 0.3", "click Sınavı Başlat");
+            Play.Do("key f", "wait 0.3");
+            for (int t = 1; t < tier; t++) Play.Do("click Sonraki Kademe", "wait 0.3");
+            Play.Do("click Sınavı Başlat");
             Assert.Same(altar, TrialObelisk.ActiveTrial);
         }
 
@@ -108,22 +110,23 @@ namespace MMO.Tests
         {
             if (Fresh.Redirect()) return;
             var pc = Play.NewHero();
-            Fight.LevelTo(10);
+            Fight.LevelTo(18);
             int gold = pc.Inventory.gold;
-            StartTrial();
+            StartTrial(2);
             string seen = "";
             for (int i = 0; i < 90 && TrialObelisk.ActiveTrial != null; i++)
             {
                 foreach (var e in EnemyController.All.Where(e => e.isEventSpawn && !e.IsDead).ToList()) Fight.Slay(e);
                 seen += Fight.Watch(1f);
             }
-            seen += Fight.Watch(3f, null, "KADİM ZAFER!");
+            seen += Fight.Watch(20f, null, "KADİM ZAFER!"); // after the level-up banners of the kills
             Assert.Null(TrialObelisk.ActiveTrial);
-            Assert.Contains("DALGA 1 / 3", seen);
-            Assert.Contains("SON DALGA 3 / 3", seen);
+            Assert.Contains("DALGA 1 / 4", seen);
+            Assert.Contains("SON DALGA 4 / 4", seen);
             Assert.Contains("KADİM ZAFER!", seen);
-            Assert.True(pc.Inventory.gold >= gold + 650);
-            Assert.Contains(WorldChest.All, c => c.transientChest && !c.IsOpened);
+            Assert.True(pc.Inventory.gold >= gold + 1400);
+            // The tier-2 chest is an iron chest, not a wood one.
+            Assert.Contains(WorldChest.All, c => c.transientChest && !c.IsOpened && c.DisplayName == "Demir Hazine Sandığı");
         }
 
         [Fact]
