@@ -119,11 +119,13 @@ namespace MMO.Host
             gm.playerPrefabFemale = female;
             gm.playerSpawn = spawn.transform;
 
+            // Outside the village the first camp that is not the boss's lies in ambush.
+            var ambushCamp = village ? null : camps.FirstOrDefault(c => db?.GetEnemy(c.enemyId) is EnemyDefinition d && !d.isBoss);
             foreach (var c in camps)
             {
                 var def = db?.GetEnemy(c.enemyId);
                 if (def == null) continue;
-                Put<EnemySpawner>("Camp_" + c.enemyId, c.position, s => { s.definition = def; s.count = Mathf.Max(1, c.count); });
+                Put<EnemySpawner>("Camp_" + c.enemyId, c.position, s => { s.definition = def; s.count = Mathf.Max(1, c.count); s.ambush = c == ambushCamp; });
             }
 
             // Portals on a ring, each with its arrival point a few steps inside.

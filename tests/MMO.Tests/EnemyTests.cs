@@ -36,6 +36,14 @@ namespace MMO.Tests
             Play.Teleport(home + new Vector3(30, 0, 30));
             Play.Seconds(50f);
             Assert.Contains(Fight.Alive("wolf_wild"), e => !pack.Contains(e) && Fight.Flat(e.transform.position, home) < 8f);
+            // In the forest the bone mages lie in ambush: unseen while far, risen and aggroed once near.
+            Fight.Travel(ZoneDirectory.Forest);
+            var ambush = Object.FindObjectsByType<EnemySpawner>(FindObjectsSortMode.None).First(s => s.definition.id == "bone_mage");
+            Play.Seconds(5f);
+            Assert.Empty(Fight.Alive("bone_mage"));
+            Play.Teleport(ambush.transform.position + new Vector3(-7, 0, 0));
+            Fight.Watch(5f, () => Fight.Alive("bone_mage").Any(e => e.Engaged));
+            Assert.Contains(Fight.Alive("bone_mage"), e => e.Engaged);
         }
 
         [Fact]
