@@ -118,11 +118,11 @@ namespace MMO.Tests
             if (Fresh.Redirect()) return;
             Play.NewHero();
             FightAt("wolf", () => Bestiary.Kills("wolf") >= 1);
-            int kills = Bestiary.Kills("wolf");
             Play.Do("wait 1", "key escape", "wait 0.2", "click Canavar Kitabı", "wait 0.3");
             string screen = Play.Screen();
             Assert.Contains("Gölgeköy: 1/", screen);
-            Assert.Contains("Öldürülen: " + kills, screen);
+            // Read with the game paused: a blow still in flight may have felled a second wolf.
+            Assert.Contains("Öldürülen: " + Bestiary.Kills("wolf"), screen);
         }
 
         [Fact]
