@@ -359,7 +359,7 @@ namespace MMO
         {
             // Returns the original materials and render flags to every renderer that is still
             // active, so nothing stays faded while the component is off.
-            foreach (var e in active) if (e.r != null) Restore(e);
+            foreach (var e in active) { if (e.r != null) Restore(e); e.block = false; e.alpha = 1f; }
             active.Clear();
         }
 
