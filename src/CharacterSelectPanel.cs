@@ -520,9 +520,10 @@ namespace MMO
         {
             if (confirmModal != null) confirmModal.SetActive(false);
             if (root != null) root.SetActive(false);
-            // The callback is invoked and then cleared, so each Open's callback runs at most once.
-            if (onClosedCallback != null) onClosedCallback();
+            // The callback is cleared and then invoked, so each Open's callback runs at most once.
+            Action cb = onClosedCallback;
             onClosedCallback = null;
+            if (cb != null) cb();
             // Notifies the HUD after the panel is hidden, so the HUD sees the closed state.
             if (HUD.Instance != null) HUD.Instance.OnPanelStateChanged();
         }
