@@ -1192,7 +1192,7 @@ namespace MMO
             // The trail belongs to the main hand and is destroyed with it.
             if (slot == EquipSlot.MainHand && weaponTrail != null) { Kill(weaponTrail.gameObject); weaponTrail = null; }
             // Dropping the grip target lets OnAnimatorIK release the left hand on its next pass.
-            if (slot == EquipSlot.MainHand) gripL = null;
+            if (slot == EquipSlot.MainHand) { if (gripL != null) Kill(gripL.gameObject); gripL = null; }
             if (spawned.TryGetValue(slot, out var go) && go != null)
             {
                 // The object's Upright entry is removed before destroying it, so no pose is
