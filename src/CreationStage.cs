@@ -87,7 +87,13 @@ namespace MMO
 
         private void Setup(PlayerController p, int cls)
         {
-            cachedSets = GameObject.Find("CreationStageSets");
+            if (cachedSets == null)
+            {
+                foreach (var t in Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                {
+                    if (t.name == "CreationStageSets") { cachedSets = t.gameObject; break; }
+                }
+            }
 
             // The scene is scanned only while nothing is hidden. A repeat Begin during the same
             // session therefore just retargets, and the scan runs again after Teardown clears the
@@ -132,7 +138,7 @@ namespace MMO
                     bool shouldHide = false;
 
                     // Town props close to the hero or the camera are cleared off the stage
-                    if (n.Contains("Banner") || pn.Contains("Banner") || n.Contains("Cart") || pn.Contains("Stall") || n.Contains("Pillar") || pn.Contains("Pillar") || n.Contains("Waypoint") || pn.Contains("Waypoint") || n.Contains("LampLight") || pn.Contains("LampLight") || n.Contains("Floor_Diamond"))
+                    if (n.Contains("Banner") || pn.Contains("Banner") || n.Contains("Cart") || pn.Contains("Cart") || n.Contains("Stall") || pn.Contains("Stall") || n.Contains("Pillar") || pn.Contains("Pillar") || n.Contains("Waypoint") || pn.Contains("Waypoint") || n.Contains("LampLight") || pn.Contains("LampLight") || n.Contains("Floor_Diamond"))
                     {
                         float distToP = Vector3.Distance(renderer.transform.position, playerFeetPos);
                         float distToCam = Vector3.Distance(renderer.transform.position, camPos);
