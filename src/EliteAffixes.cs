@@ -132,6 +132,7 @@ namespace MMO
 
         public void Setup(EnemyController owner, IList<EnemyAffix> affixes, bool treasure, bool leader)
         {
+            if (shieldUp) DropShield();
             ec = owner;
             // Clearing the list and destroying the old aura, orbs and bubble lets Setup run again
             // on the same component without stacking visuals or leaving a stale shield.
