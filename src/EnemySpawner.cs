@@ -87,7 +87,7 @@ namespace MMO
                 if (camp != null) return camp;
                 var parent = transform.parent;
                 // Siblings are grouped only under a parent named "Camp_…" that is not itself a
-                // spawner. The array follows child order, so camp[0] is the lead.
+                // spawner. The array follows child order, so its first wiped spawner is the lead.
                 if (parent != null && parent.name.StartsWith("Camp_")
                     && parent.GetComponent<EnemySpawner>() == null)
                 {
@@ -147,7 +147,9 @@ namespace MMO
 
             var camp = Camp;
             // Returns here on every other spawner, so the respawn runs only once per camp.
-            if (camp.Length > 1 && camp[0] != this) return; // only the camp's lead spawner acts
+            if (camp.Length > 1)
+                foreach (var s in camp)
+                    if (s != null && s.wiped) { if (s != this) return; break; } // only the camp's lead spawner acts
 
             // The timer counts from the last spawner wiped. If A is wiped at 100 s and B at 130 s
             // with a 45 s delay, the camp respawns no earlier than 175 s.
@@ -160,7 +162,7 @@ namespace MMO
             }
 
             var isBoss = definition.isBoss;
-            // Both the delay and the distance threshold follow the lead's definition.
+            // Both the delay and the distance threshold follow the acting lead's definition.
             var delay = isBoss ? Mathf.Max(600f, respawnDelay) : Mathf.Max(45f, respawnDelay);
             if (now - latest < delay) return;
 
