@@ -55,7 +55,7 @@ namespace MMO
             applied = d;
 
             // Hold the same relative band as the bake once the camera pulls back.
-            float scale = d / Mathf.Max(1f, referenceDistance);
+            float scale = Mathf.Max(1f, d / Mathf.Max(1f, referenceDistance));
             // Example: reference 18 and distance 36 give scale 2, so start is max(48, 37.5) = 48
             // and end is max(56, 140) = 140.
             float start = Mathf.Max(baseStart * scale, d + minStartPastTarget);
