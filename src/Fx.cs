@@ -202,7 +202,7 @@ namespace MMO
         /// <summary>Solid disc with soft edge.</summary>
         public static Texture2D HardCircle(int size = 128, float soft = 0.03f)
         {
-            return Make("hardcircle" + size, size, size, (u, v) =>
+            return Make("hardcircle" + size + "_" + soft, size, size, (u, v) =>
             {
                 float d = Radial(u, v);
                 // Fully opaque out to d = 1 - soft and transparent from d = 1, giving a band 0.03
@@ -216,7 +216,7 @@ namespace MMO
         public static Texture2D Ring(int size = 128, float inner = 0.7f, float outer = 0.95f,
             float soft = 0.06f)
         {
-            return Make("ring" + size + "_" + inner + "_" + outer, size, size, (u, v) =>
+            return Make("ring" + size + "_" + inner + "_" + outer + "_" + soft, size, size, (u, v) =>
             {
                 float d = Radial(u, v);
                 // Rises across inner ± soft and falls across outer ± soft. With the defaults 0.7,
@@ -318,7 +318,7 @@ namespace MMO
 
         /// <summary>Soft ring sprite (cast ring etc.).</summary>
         public static Sprite RingSprite(float inner = 0.86f, float outer = 0.98f) =>
-            MakeSprite("sp_ring" + inner, Ring(128, inner, outer, 0.02f), Vector4.zero);
+            MakeSprite("sp_ring" + inner + "_" + outer, Ring(128, inner, outer, 0.02f), Vector4.zero);
 
         public static Sprite WhiteSprite() => MakeSprite("sp_white", White(), Vector4.zero);
 
