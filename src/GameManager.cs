@@ -309,6 +309,13 @@ namespace MMO
                 }
 
                 SpawnPlayer(profile);
+                SetCheckpoint(player.transform.position, false);
+                if (InCreation)
+                {
+                    InCreation = false;
+                    CreationStage.End();
+                    if (CharacterCreationPanel.Instance != null) Destroy(CharacterCreationPanel.Instance.gameObject);
+                }
                 // A failed load leaves saving off for the session, as in Boot.
                 if (!SaveSystem.Load(player))
                 {
@@ -590,7 +597,7 @@ namespace MMO
             if (fx != null) fx.OnKill(e);
             // A runtime level of 0 or less falls back to the definition's level.
             int lvl = e.Level > 0 ? e.Level : e.def.level;
-            GrantKillRewards(e.def, e.transform.position, e.elite != EnemyController.EliteKind.None, e.RewardMultiplier, e.LuckMultiplier, e.IsChampion || e.elite == EnemyController.EliteKind.Commander, eventSpawn, e.IsTreasure, lvl, e.isMinion && !e.isEventSpawn);
+            GrantKillRewards(e.def, e.transform.position, e.elite != EnemyController.EliteKind.None, e.RewardMultiplier, e.LuckMultiplier, e.IsChampion || e.elite == EnemyController.EliteKind.Commander, eventSpawn, e.IsTreasure, lvl, e.isMinion && !eventSpawn);
             WorldEventManager.ForgetEventSpawn(e);
         }
 
