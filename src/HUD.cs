@@ -1944,7 +1944,7 @@ namespace MMO
                 b.stateText.text = reason.Contains("mana") ? "MANA" : reason.Contains("kilit") ? "KİLİTLİ" : "";
                 if (freshToast) ShowFailLabel(b, reason);
             }
-            if (freshToast) failToastTime[reason] = Time.unscaledTime;
+            if (freshToast && shown) failToastTime[reason] = Time.unscaledTime;
             if (!shown) RateLimitedToast(reason, reason, new Color(1f, 0.55f, 0.45f));
         }
 
