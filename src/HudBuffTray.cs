@@ -25,6 +25,8 @@ namespace MMO
             public TextMeshProUGUI secs;
             public string id;
             public bool debuff;
+            public bool shown;
+            public string name;
             public int lastSecs = -1;
         }
         readonly System.Collections.Generic.List<Slot> slots = new System.Collections.Generic.List<Slot>();
@@ -88,9 +90,10 @@ namespace MMO
                 // Sprite and colours are rebuilt only when the slot now shows a different buff or
                 // its debuff flag flipped. Resetting lastSecs forces the label to redraw for the
                 // new buff.
-                if (s.id != b.id || s.debuff != b.debuff)
+                if (!s.shown || s.id != b.id || s.debuff != b.debuff || (b.id == null && s.name != b.displayName))
                 {
                     s.id = b.id; s.debuff = b.debuff; s.lastSecs = -1;
+                    s.shown = true; s.name = b.displayName;
                     s.icon.sprite = IconFor(b);
                     s.icon.color = Color.Lerp(b.color, Color.white, 0.25f);
                     s.ring.color = b.debuff ? new Color(1f, 0.35f, 0.30f) : new Color(0.55f, 0.95f, 0.50f);
@@ -113,10 +116,10 @@ namespace MMO
                 float pulse = rem < 5f ? (0.55f + 0.45f * Mathf.Abs(Mathf.Sin(Time.unscaledTime * 6f))) : 1f;
                 s.icon.canvasRenderer.SetAlpha(pulse);
             }
-            // Clearing the id makes a reused slot refresh its sprite and colours when it is shown
-            // again.
+            // Clearing the shown flag makes a reused slot refresh its sprite and colours when it is
+            // shown again.
             for (int i = n; i < slots.Count; i++)
-                if (slots[i].rt.gameObject.activeSelf) { slots[i].rt.gameObject.SetActive(false); slots[i].id = null; }
+                if (slots[i].rt.gameObject.activeSelf) { slots[i].rt.gameObject.SetActive(false); slots[i].id = null; slots[i].shown = false; }
         }
     }
 }
