@@ -268,6 +268,7 @@ namespace MMO
         /// </summary>
         private bool held;
         private bool dead;
+        private bool heldByGame;
         /// <summary>
         /// Optional callback polled by IsDead, so the dead flag can clear itself when the death
         /// screen closes.
@@ -439,6 +440,7 @@ namespace MMO
             }
             // Death also counts as holding, so UpdateBanner keeps resumeT full and starts nothing
             // while dead.
+            heldByGame = heldNow;
             held = heldNow || isDead;
 
             if (compactToasts != compact)
@@ -940,6 +942,7 @@ namespace MMO
             if (dead && deathScreenOpen != null && !deathScreenOpen())
             {
                 dead = false;
+                held = heldByGame;
             }
             return dead;
         }
@@ -1282,8 +1285,9 @@ namespace MMO
                 // silent no-op.
                 if (group != null && q.group == group)
                 {
+                    int oldPrio = q.prio;
                     Merge(q, req);
-                    if (req.prio > q.prio)
+                    if (req.prio > oldPrio)
                     {
                         q.prio = req.prio;
                         SortQueue();
