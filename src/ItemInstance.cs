@@ -268,6 +268,7 @@ namespace MMO
             // AllModifiers also yields the base damage and armor already scored above, so the
             // MinDamage, MaxDamage and Armor cases below skip them when they came from the base
             // stat.
+            bool baseArmorPending = def.type != ItemType.Weapon && def.armor > 0;
             foreach (var m in AllModifiers())
             {
                 if (m == null) continue;
@@ -279,7 +280,9 @@ namespace MMO
                             score += m.value / Balance.WeaponAvg(level) * 50f;
                         break;
                     case StatType.Armor:
-                        if (def.armor <= 0f)
+                        if (baseArmorPending && m.type == ModifierType.Flat)
+                            baseArmorPending = false;
+                        else
                             score += m.value / Mathf.Max(1f, Balance.ArmorBudget(level)) * 30f;
                         break;
                     case StatType.DamagePercent:
