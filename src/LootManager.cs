@@ -218,10 +218,10 @@ namespace MMO
                 if (def == null || !def.IsEquippable || def.levelReq > level) continue;
                 if (weapon != (def.type == ItemType.Weapon)) continue;
                 if (ClassLoot.Adapt(def, cls) != def) continue;   // class-exclusive only
-                // best tracks the highest levelReq seen so far; a higher one clears the pool and
-                // starts it again. Entries then join if they are within 3 below the current best.
-                // For the order 10, 8, 12 the pool goes [10], then [10, 8], then [12].
-                if (def.levelReq > best) { best = def.levelReq; pool.Clear(); }
+                // best tracks the highest levelReq seen so far; a higher one drops pool entries
+                // more than 3 below it. Entries then join if they are within 3 below the current best.
+                // For the order 10, 8, 12 the pool goes [10], then [10, 8], then [10, 12].
+                if (def.levelReq > best) { best = def.levelReq; pool.RemoveAll(p => p.levelReq < best - 3); }
                 if (def.levelReq >= best - 3) pool.Add(def);
             }
             if (pool.Count == 0) return null;
