@@ -44,7 +44,7 @@ namespace MMO
             {
                 dir = body.forward;
             }
-            arrow.position = hand.position + dir * 0.335f;
+            arrow.position = hand.position + dir * (Length * 0.5f);
             // Turns the object's local down axis to point along the chosen direction.
             arrow.rotation = Quaternion.FromToRotation(Vector3.down, dir);
         }
