@@ -844,7 +844,7 @@ namespace MMO
             }
             notifyEmptyMail = false;
             while (HUD.Instance != null && !CalmMoment()) yield return new WaitForSecondsRealtime(1f);
-            if (HUD.Instance == null || !GameManager.Instance.Playing) yield break;
+            if (HUD.Instance == null || !GameManager.Instance.Playing || mailPrompted) yield break;
             var lines = new StringBuilder();
             int shown = 0;
             foreach (var m in mine)
@@ -1126,6 +1126,7 @@ namespace MMO
             {
                 token = null;
                 yield return Login();
+                if (banned && BootDone) StartCoroutine(BlockBanned());
                 if (token != null)
                 {
                     yield return Send(method, path, body, auth, done, true);
