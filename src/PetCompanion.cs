@@ -117,7 +117,10 @@ namespace MMO
             ApplyBuff(newKind);
 
             if (player != null)
+            {
                 transform.position = player.transform.position - player.transform.forward * 2f;
+                if (agent != null && agent.isOnNavMesh) agent.Warp(transform.position);
+            }
         }
 
         private void BuildVisual(PetKind kind)
@@ -162,7 +165,7 @@ namespace MMO
                            : new Color(0.45f, 0.42f, 0.5f);
                 foreach (var r in visualModel.GetComponentsInChildren<Renderer>())
                 {
-                    if (r.material != null)
+                    if (r.sharedMaterial != null)
                     {
                         // The tint is written to both _BaseColor and _Color, so shaders that use
                         // either name pick it up.
@@ -223,7 +226,11 @@ namespace MMO
         private void Update()
         {
             // Retried every frame because the player may spawn after the pet.
-            if (player == null) player = PlayerController.Instance;
+            if (player == null)
+            {
+                player = PlayerController.Instance;
+                if (player != null && Kind != PetKind.None) ApplyBuff(Kind);
+            }
             if (player == null || Kind == PetKind.None) return;
 
             Vector3 playerPos = player.transform.position;

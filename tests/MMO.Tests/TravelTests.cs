@@ -231,11 +231,15 @@ namespace MMO.Tests
             Assert.Equal(1, SaveSystem.ActiveSlot);
             Assert.Equal("Lira", GameManager.Instance.Profile.name);
             Assert.True(SaveSystem.SlotExists(1));
+            // The companion Lira calls stays with the next character and gives it its buff.
+            Play.Teleport(new Vector3(4, 0, 16.5f));
+            Play.Do("key f", "wait 0.3", "click Sonraki Yoldaş", "click Yoldaşı Çağır", "wait 0.5");
 
             Play.Do("key escape", "wait 0.2", "click Karakter Seçimi", "wait 0.3", "click SlotCard_0/PlayBtn", "wait 1");
             Assert.Equal(0, SaveSystem.ActiveSlot);
             Assert.Equal("Aras", GameManager.Instance.Profile.name);
             Assert.True(GameManager.Instance.Playing);
+            Assert.Equal(20f, PlayerController.Instance.Stats.MagicFind);
 
             Play.Do("key escape", "wait 0.2", "click Karakter Seçimi", "wait 0.3", "click SlotCard_1/DeleteBtn", "click YesBtn", "wait 0.3");
             Assert.False(SaveSystem.SlotExists(1));
