@@ -62,10 +62,12 @@ namespace MMO
         /// </summary>
         private readonly HashSet<Health> pierced = new HashSet<Health>();
         /// <summary>
-        /// Pool stack this instance returns to; when null or empty, Release destroys the object
+        /// Visual key of this instance; when null or empty, Release destroys the object
         /// instead.
         /// </summary>
         private string poolKey;
+        // Pool stack this instance returns to: the visual key plus the colour it was built with.
+        private string poolSlot;
         private Transform body;
         private TrailRenderer trail;
         private Renderer[] bodyRenderers;
@@ -88,8 +90,8 @@ namespace MMO
         static readonly Collider[] overlap = new Collider[32];
         static readonly HashSet<Health> splashSeen = new HashSet<Health>();
         /// <summary>
-        /// Keyed by visual key, so a reused instance already carries the matching body, trail and
-        /// emitKind.
+        /// Keyed by visual key and colour, so a reused instance already carries the matching body,
+        /// trail, tint and emitKind.
         /// </summary>
         static readonly Dictionary<string, Stack<Projectile>> pools = new Dictionary<string, Stack<Projectile>>();
         /// <summary>
@@ -132,7 +134,8 @@ namespace MMO
                 poolRoot = go.transform;
             }
             var key = KeyFor(skill);
-            if (!pools.TryGetValue(key, out var stack)) pools[key] = stack = new Stack<Projectile>();
+            var slot = SlotFor(key, skill.vfxColor);
+            if (!pools.TryGetValue(slot, out var stack)) pools[slot] = stack = new Stack<Projectile>();
             Projectile p = null;
             while (stack.Count > 0 && p == null) p = stack.Pop();
             if (p == null) p = Create(key, skill);
@@ -162,6 +165,7 @@ namespace MMO
             if (poolRoot != null) go.transform.SetParent(poolRoot, false);
             var p = go.AddComponent<Projectile>();
             p.poolKey = key;
+            p.poolSlot = SlotFor(key, skill.vfxColor);
             p.BuildVisual(key, skill.vfxColor);
             return p;
         }
@@ -335,7 +339,7 @@ namespace MMO
         {
             // A shot without a body gets its visuals and pool key here, so Release will later pool
             // it rather than destroy it.
-            if (body == null) { poolKey = KeyFor(skill); BuildVisual(poolKey, skill.vfxColor); }
+            if (body == null) { poolKey = KeyFor(skill); poolSlot = SlotFor(poolKey, skill.vfxColor); BuildVisual(poolKey, skill.vfxColor); }
             Setup(owner, skill, dir, mask, null, 1f, null);
             // Contains guards against a second entry when Launch is called on a shot that is
             // already live.
@@ -359,6 +363,11 @@ namespace MMO
                 case "frost": return "frost";
                 default: return "arcane";
             }
+        }
+
+        static string SlotFor(string key, Color c)
+        {
+            return key + "#" + ColorUtility.ToHtmlStringRGBA(c);
         }
 
         // ------------------------------------------------------------ flight / impact
@@ -622,7 +631,7 @@ namespace MMO
             if (poolRoot != null && transform.parent != poolRoot) transform.SetParent(poolRoot, false);
             if (!string.IsNullOrEmpty(poolKey))
             {
-                if (!pools.TryGetValue(poolKey, out var stack)) pools[poolKey] = stack = new Stack<Projectile>();
+                if (!pools.TryGetValue(poolSlot, out var stack)) pools[poolSlot] = stack = new Stack<Projectile>();
                 stack.Push(this);
             }
             else Destroy(gameObject);
