@@ -2146,6 +2146,11 @@ namespace MMO
             }
         }
         /// <summary>
+        /// Number of executors that currently want pass-through on. Shared, because the layer
+        /// setting is global.
+        /// </summary>
+        static int passThroughUsers;
+        /// <summary>
         /// Changes a global setting for every player and enemy pair. The passThrough field makes
         /// repeat calls do nothing, and it is left unchanged when the layers are missing.
         /// </summary>
@@ -2156,7 +2161,8 @@ namespace MMO
             int b = GameLayers.EnemyLayer;
             if (a < 0 || b < 0) return;
             passThrough = on;
-            Physics.IgnoreLayerCollision(a, b, on);
+            passThroughUsers = Mathf.Max(0, passThroughUsers + (on ? 1 : -1));
+            Physics.IgnoreLayerCollision(a, b, passThroughUsers > 0);
         }
 
         /// <summary>
