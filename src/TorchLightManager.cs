@@ -81,8 +81,8 @@ namespace MMO
                 // Lights under the player, an enemy or a CreationStage are left unmanaged.
                 // known.Add runs last, so excluded lights are never marked as known.
                 if (l == null || l.type == LightType.Directional ||
-                    l.GetComponentInParent<PlayerController>() != null ||
-                    l.GetComponentInParent<EnemyController>() != null ||
+                    l.GetComponentInParent<PlayerController>(true) != null ||
+                    l.GetComponentInParent<EnemyController>(true) != null ||
                     l.GetComponentInParent<CreationStage>(true) != null || !known.Add(l))
                     continue;
                 lights.Add(l);
