@@ -41,6 +41,7 @@ namespace MMO
         /// them; they are assigned as shared materials, so they are not freed with the renderers.
         /// </summary>
         private readonly List<Material> ownedMaterials = new List<Material>();
+        private Mesh ownedMesh;
 
         public string Prompt => "Kadim Diyar Geçidi (Işınlan)";
         private void OnEnable() => All.Add(this);
@@ -128,6 +129,7 @@ namespace MMO
             foreach (var m in ownedMaterials)
                 if (m != null) Destroy(m);
             ownedMaterials.Clear();
+            if (ownedMesh != null) Destroy(ownedMesh);
         }
 
         /// <summary>
@@ -160,7 +162,7 @@ namespace MMO
                 // The 1.8-tall mesh scaled by 1.25 ends up 2.25 tall.
                 c.transform.localScale = Vector3.one * 1.25f;
                 var cmf = c.AddComponent<MeshFilter>();
-                cmf.sharedMesh = CreateFacetedDiamondMesh();
+                cmf.sharedMesh = ownedMesh = CreateFacetedDiamondMesh();
                 var mr = c.AddComponent<MeshRenderer>();
                 // Multiplying the colour pushes channels above 1 (0.35, 0.75, 1 becomes 0.875,
                 // 1.875, 2.5) for a brighter glow.
