@@ -130,7 +130,7 @@ namespace MMO
                 float angle = Mathf.Sin(wobbleTime * 25f) * 10f * (wobbleTime / 0.25f);
                 // The tilt axis lies flat and at right angles to the hit direction.
                 Vector3 axis = Vector3.Cross(Vector3.up, wobbleDir);
-                transform.localRotation = baseRot * Quaternion.AngleAxis(angle, axis);
+                transform.localRotation = Quaternion.AngleAxis(angle, axis) * baseRot;
             }
             else
             {
