@@ -213,6 +213,7 @@ namespace MMO
             if (Has("frenzy", "hız", "haste", "speed", "çılgın")) return Get("chevrons");
             if (Has("protect", "armor", "zırh", "shield", "kalkan", "koruma", "war_cry", "kükreme")) return Get("shield");
             if (Has("wisdom", "bilgelik", "xp", "tecrübe")) return Get("star");
+            if (Has("arcane", "arkan")) return Get("crystal");
             if (Has("resto", "regen", "heal", "yenile", "nefes", "can")) return Get("heartplus");
             if (Has("fire", "burn", "ateş", "yanma", "alev")) return Get("flame");
             if (Has("poison", "zehir", "toxic")) return Get("poison");
