@@ -648,10 +648,10 @@ namespace MMO
                 // their minimum, is the distance every band is measured on.
                 float qd = Mathf.Min(d2, d3);
                 // chamfer the corners
-                if (d2 + d3 < r) qd = (d2 + d3) * 0.7071f;
-                // Inside the corner triangle where d2 + d3 < 16, qd is the distance to a 45° line
-                // through the corner, so the bands turn diagonally there; e.g. pixel (4, 4) has
-                // plain distance 4 but chamfered distance 8 × 0.7071 ≈ 5.66.
+                qd = Mathf.Min(qd, (d2 + d3 - r) * 0.7071f);
+                // Near each corner, qd is the distance to a 45° line cutting the corner where
+                // d2 + d3 = 16, so the bands turn diagonally there; e.g. pixel (8, 12) has
+                // plain distance 8 but chamfered distance 4 × 0.7071 ≈ 2.83.
                 var col = new Color(0f, 0f, 0f, 0f);
                 float rim = 1f - Smooth(0f, 3.5f, qd);
                 col = Blend(col, new Color(0f, 0f, 0f, 0.75f), rim);
