@@ -616,14 +616,14 @@ namespace MMO
                 for (int tries = 0; tries < MaxBuyback && idx < 0; tries++)
                 {
                     // Index 0 is never chosen. Each pick gets up to 12 random tries at a limited
-                    // offer not already taken; if every try fails, the method returns before the
-                    // move to the front.
+                    // offer not already taken; if every try fails, picking stops and the move to
+                    // the front still runs.
                     int i = Random.Range(1, list.Count);
                     var o = list[i];
                     if (taken.Contains(i) || o == null || o.unlimited || o.Def == null) continue;
                     idx = i;
                 }
-                if (idx < 0) return;
+                if (idx < 0) break;
                 taken.Add(idx);
                 // Only the first pick can become a unique (Legendary), from level 20 and with a 15% chance.
                 var r = p == 0 && L >= 20 && Random.value < 0.15f ? Rarity.Legendary : Rarity.Rare;
