@@ -526,6 +526,7 @@ namespace MMO
                     g.meshes.Add(mesh);
                 }
                 var renderer=g.parts[used];
+                renderer.sharedMaterial=ghostMat;
                 // Passing true bakes the renderer's scale into the vertices, which is why the
                 // part's own scale is reset to one.
                 smr.BakeMesh(g.meshes[used],true);
