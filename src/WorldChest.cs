@@ -355,7 +355,7 @@ namespace MMO
             }
 
             // Royal (boss) chests: one more item, better quality, no ambush.
-            if (royal) { itemCount += 1; statMul = 2f; }
+            if (royal) { itemCount += 1; statMul = Mathf.Max(statMul, 2f); }
 
             // GoldFind is a percentage: 1000 gold with GoldFind 25 becomes 1250.
             if (pc != null && pc.Stats != null) gold = Mathf.RoundToInt(gold * (1f + pc.Stats.GoldFind / 100f));
