@@ -160,6 +160,7 @@ namespace MMO
             {
                 if (HasActiveEvent)
                 {
+                    StopAllCoroutines();
                     ClearEvent();
                 }
                 return;
