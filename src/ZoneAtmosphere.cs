@@ -203,7 +203,9 @@ namespace MMO
             vel.enabled = true;
             // Only a gentle upward y velocity is set, so spores float up slowly without sideways
             // drift.
+            vel.x = new ParticleSystem.MinMaxCurve(0f, 0f);
             vel.y = new ParticleSystem.MinMaxCurve(0.2f, 0.7f);
+            vel.z = new ParticleSystem.MinMaxCurve(0f, 0f);
             ps.Play();
             return ps;
         }
@@ -263,6 +265,7 @@ namespace MMO
             // with only small vertical jitter.
             vel.x = new ParticleSystem.MinMaxCurve(2f, 3.8f);
             vel.y = new ParticleSystem.MinMaxCurve(-0.2f, 0.3f);
+            vel.z = new ParticleSystem.MinMaxCurve(0f, 0f);
             ps.Play();
             return ps;
         }
