@@ -224,7 +224,9 @@ namespace MMO
             var vel = sparks.velocityOverLifetime;
             vel.enabled = true;
             // Sparks rise at 1.2 to 2.5 per second while orbiting the vertical axis.
+            vel.x = new ParticleSystem.MinMaxCurve(0f, 0f);
             vel.y = new ParticleSystem.MinMaxCurve(1.2f, 2.5f);
+            vel.z = new ParticleSystem.MinMaxCurve(0f, 0f);
             vel.orbitalY = 1.8f;
             var col = sparks.colorOverLifetime;
             col.enabled = true;

@@ -232,7 +232,9 @@ namespace MMO
             shape.radiusThickness = 0.3f;
             var vel = embers.velocityOverLifetime;
             vel.enabled = true;
+            vel.x = new ParticleSystem.MinMaxCurve(0f, 0f);
             vel.y = new ParticleSystem.MinMaxCurve(1f, 2.2f);
+            vel.z = new ParticleSystem.MinMaxCurve(0f, 0f);
             vel.orbitalY = 1.2f;
             var col = embers.colorOverLifetime;
             col.enabled = true;
