@@ -269,6 +269,7 @@ namespace MMO
             // MinDamage, MaxDamage and Armor cases below skip them when they came from the base
             // stat.
             bool baseArmorPending = def.type != ItemType.Weapon && def.armor > 0;
+            int baseDamagePending = def.type == ItemType.Weapon ? 2 : 0;
             foreach (var m in AllModifiers())
             {
                 if (m == null) continue;
@@ -276,7 +277,9 @@ namespace MMO
                 {
                     case StatType.MinDamage:
                     case StatType.MaxDamage:
-                        if (def.type != ItemType.Weapon)
+                        if (baseDamagePending > 0 && m.type == ModifierType.Flat)
+                            baseDamagePending--;
+                        else
                             score += m.value / Balance.WeaponAvg(level) * 50f;
                         break;
                     case StatType.Armor:
