@@ -442,7 +442,7 @@ namespace MMO
             }
             if (animator != null)
             {
-                animator.enabled = true;                                 // LOD step 4 may toggle per-instance
+                animator.enabled = true;                                 // the far-idle culling may toggle per-instance
                 // AlwaysAnimate keeps Unity from pausing the Animator offscreen; animCulled tracks
                 // this script's own culling instead.
                 animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
@@ -569,7 +569,7 @@ namespace MMO
                     animParams.Clear();
                     foreach (var p in animator.parameters) animParams.Add(p.nameHash);
                 }
-                animator.enabled = true;                 // LOD step 4 may disable a sleeper's Animator
+                animator.enabled = true;                 // the far-idle culling may disable a sleeper's Animator
                 animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
                 animCulled = false;
             }
