@@ -265,28 +265,21 @@ namespace MMO
             else if (def.armor > 0)
                 score += Armor / Mathf.Max(1f, Balance.ArmorBudget(level)) * 30f;
 
-            // AllModifiers also yields the base damage and armor already scored above, so the
-            // MinDamage, MaxDamage and Armor cases below skip them when they came from the base
-            // stat.
-            bool baseArmorPending = def.type != ItemType.Weapon && def.armor > 0;
-            int baseDamagePending = def.type == ItemType.Weapon ? 2 : 0;
+            // AllModifiers yields the base damage (two modifiers) or base armor (one) first; they
+            // are already scored above, so the loop skips them and counts every later modifier.
+            int baseMods = def.type == ItemType.Weapon ? 2 : def.armor > 0 ? 1 : 0;
             foreach (var m in AllModifiers())
             {
                 if (m == null) continue;
+                if (baseMods > 0) { baseMods--; continue; }
                 switch (m.stat)
                 {
                     case StatType.MinDamage:
                     case StatType.MaxDamage:
-                        if (baseDamagePending > 0 && m.type == ModifierType.Flat)
-                            baseDamagePending--;
-                        else
-                            score += m.value / Balance.WeaponAvg(level) * 50f;
+                        score += m.value / Balance.WeaponAvg(level) * 50f;
                         break;
                     case StatType.Armor:
-                        if (baseArmorPending && m.type == ModifierType.Flat)
-                            baseArmorPending = false;
-                        else
-                            score += m.value / Mathf.Max(1f, Balance.ArmorBudget(level)) * 30f;
+                        score += m.value / Mathf.Max(1f, Balance.ArmorBudget(level)) * 30f;
                         break;
                     case StatType.DamagePercent:
                         score += m.value;
