@@ -317,8 +317,7 @@ namespace MMO
             Vector3 fwd = player.transform.forward;
             Vector3 right = player.transform.right;
 
-            // Only the chosen class's theme set is shown
-            if (cachedSets == null) cachedSets = GameObject.Find("CreationStageSets");
+            // Only the chosen class's theme set is shown; Setup has already looked up the sets.
             // The sets object is reactivated here because Teardown leaves it switched off. Only
             // the chosen class's theme child is then turned on.
             if (cachedSets != null)
