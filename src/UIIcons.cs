@@ -222,7 +222,7 @@ namespace MMO
             if (Has("shock", "lightning", "şimşek", "yıldırım", "elektrik")) return Get("bolt");
             if (Has("crit", "kritik")) return Get("crosshair");
             if (Has("damage", "hasar", "güç", "power", "rage", "öfke")) return Get("crossed");
-            if (Has("mana", "arcane", "arkan")) return Get("crystal");
+            if (Has("mana")) return Get("crystal");
             return Get("star");
         }
 
