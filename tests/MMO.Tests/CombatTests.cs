@@ -98,6 +98,7 @@ namespace MMO.Tests
         public void BasicAttackHurtsAndKills()
         {
             if (Fresh.Redirect()) return;
+            UnityEngine.Random.InitState(1);
             var pc = Play.NewHero();
             Play.Teleport(new Vector3(-25, 0, -19));
             var pack = Fight.Alive("puglin_charger");

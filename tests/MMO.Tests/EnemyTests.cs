@@ -12,6 +12,7 @@ namespace MMO.Tests
         public void CampsAggroAttackLeashHomeAndRespawnAfterAWipe()
         {
             if (Fresh.Redirect()) return;
+            Random.InitState(1);
             var pc = Play.NewHero();
             Fight.LevelTo(3);
             var home = Object.FindObjectsByType<EnemySpawner>(FindObjectsSortMode.None).First(s => s.definition.id == "wolf_wild").transform.position;
