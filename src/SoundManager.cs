@@ -576,10 +576,10 @@ namespace MMO
             // StartMusic plays it.
             musicLru.Remove(mood); musicLru.Insert(0, mood);
             buildingMood = null; musicBuild = null;
-            TrimMusicCache();
             // If another mood was requested during the build, the clip stays cached and nothing
-            // starts.
+            // starts. A wanted clip goes on a bed first, as StartMusic trims only after that.
             if (wantMusicMood == mood) StartMusic(mood, clip, immediate);
+            else TrimMusicCache();
         }
 
         void StartMusic(string mood, AudioClip clip, bool immediate)

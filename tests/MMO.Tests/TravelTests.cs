@@ -97,10 +97,16 @@ namespace MMO.Tests
         {
             if (Fresh.Redirect()) return;
             Play.NewHero();
-            AssertMusic("village");
-            Play.Teleport(new Vector3(0, 0, -4.5f));
-            Play.Do("key f", "wait 0.3", "click Travel_" + ZoneDirectory.Scenes.First(s => s.Contains("Forest")));
-            AssertMusic("wilds");
+            // the fourth mood, frost, is built while three are cached and must still play
+            foreach (var (scene, mood) in new[] { (ZoneDirectory.Forest, "wilds"), (ZoneDirectory.Desert, "desert"), (ZoneDirectory.Frost, "frost") })
+            {
+                Play.Teleport(new Vector3(0, 0, -4.5f));
+                AssertMusic("village");
+                Play.Do("key f", "wait 0.3", "click Travel_" + scene);
+                AssertMusic(mood);
+                Play.Teleport(ZonePortal.All.First(p => p.targetScene == ZoneDirectory.Village).transform.position * 0.95f);
+                Play.Do("key f", "wait 2");
+            }
         }
 
         static void AssertMusic(string mood)
